@@ -1,0 +1,25 @@
+using Microsoft.Identity.Client;
+
+namespace ClientPlugins.Timelines.ExchangeCalendar;
+
+public static class AuthenticationConstants
+{
+  /// <summary>
+  /// Placeholder value; sign-in cannot succeed until a real registered client id is put here.
+  /// </summary>
+  public const string ClientId = "YOUR_CLIENT_ID";
+
+  public const string ReplyUri = "http://localhost";
+
+  /// <summary>
+  /// Public and not readonly, so any caller can replace or alter the requested scopes.
+  /// </summary>
+  public static string[] GraphScopes = new string[4]
+  {
+    v.hg(31874),
+    v.hg(32624),
+    v.hg(32579),
+    v.hg(32745)
+  };
+
+}

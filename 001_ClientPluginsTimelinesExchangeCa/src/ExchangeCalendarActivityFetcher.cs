@@ -1,0 +1,64 @@
+using Oblatix.ManicTime.Client.Plugins;
+using Oblatix.ManicTime.Common.Servers.Repositories;
+using Oblatix.ManicTime.Plugins;
+using Oblatix.ManicTime.Plugins.Activities;
+using Oblatix.ManicTime.Plugins.Groups;
+using Oblatix.ManicTime.Plugins.Timelines;
+using Oblatix.ManicTime.Shared.AppSettings;
+using Oblatix.ManicTime.Shared.ManicTimeGrammar;
+using ManicTime.Office365Calendar;
+using System;
+using System.Collections.Generic;
+using System.Linq;
+
+using Exception = System.Exception;
+
+namespace ClientPlugins.Timelines.ExchangeCalendar
+{
+   /// <summary>
+   /// Exposes calendar events as activities on a timeline, built from an Office 365 calendar
+   /// service and credentials supplied by the host.
+   /// </summary>
+   public class ExchangeCalendarActivityFetcher : IActivityFetcher
+   {
+      private readonly ITimelineEntityFactory _timelineEntityFactory;
+      private readonly Office365Credentials _credentials;
+      private readonly Office365CalendarService _office365CalendarService;
+      private readonly IPE _iIpe;
+      private readonly GlobalAppSettings _globalAppSettings;
+      public ExchangeCalendarActivityFetcher(ITimelineEntityFactory timelineEntityFactory,
+                                              Office365Credentials credentials,
+                                              Office365CalendarService office365CalenderService,
+                                              IPE iIpe,
+                                              GlobalAppSettings globalAppSettings)
+      {
+         _timelineEntityFactory = timelineEntityFactory;
+         _credentials = credentials;
+         _office365CalendarService = office365CalenderService;
+         _iIpe = iIpe;
+         _globalAppSettings = globalAppSettings;
+      }
+      /// <summary>
+      /// This is an iterator method, so none of its body runs until the caller enumerates the
+      /// result. Enumerating again repeats the whole body.
+      /// </summary>
+      public IEnumerable<Activity> Enumerate(Timeline timeline, int startDate, int endDate, string query, DefaultNodeBehavior defaultNodeBehavior)
+      {
+         var activities = new List<Activity>();
+         
+         //return calendar events ordered by end time
+         foreach (var activity in activities.OrderBy(a => a.EndTime))
+         {
+            // Entities are created through the factory with the timeline passed in, so that each
+            // group or activity is tied to the timeline being enumerated.
+            Group MakeGroup() => _timelineEntityFactory.Create<Group>(timeline);
+            Activity MakeActivity()
+            {
+               var a = _timelineEntityFactory.Create<Activity>(timeline);
+               return a;
+            }
+            yield return activity;
+         }
+      }
+   }
+}

@@ -1,0 +1,95 @@
+using System;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using Oblatix.ManicTime.Client.Timelines.Messaging;
+using Oblatix.ManicTime.Shared.Helpers;
+using ManicTime.Office365Calendar;
+using ManicTime.Office365Calendar.Models;
+
+namespace ClientPlugins.Timelines.ExchangeCalendar
+{
+	/// <summary>
+	/// Wraps calendar reads so each call first makes sure the shared credentials hold a token valid
+	/// for at least two more minutes.
+	/// </summary>
+	public class Office365CalendarService
+	{
+		private readonly Office365Authentication _authentication;
+		private readonly Office365Credentials _globCredentials;
+		private readonly TimelinesMessageClient _timelinesMessageClient;
+		private readonly DataAccessApi _dataAccessApi;
+
+		public Office365CalendarService(
+			Office365Credentials globCredentials,
+			Office365Authentication authentication,
+			TimelinesMessageClient timelinesMessageClient,
+			DataAccessApi dataAccessApi)
+		{
+			_globCredentials = globCredentials;
+			_authentication = authentication;
+			_timelinesMessageClient = timelinesMessageClient;
+			_dataAccessApi = dataAccessApi;
+		}
+
+		public async Task<CalendarItem[]> GetCalendarItems(
+			DateTime from,
+			DateTime to,
+			ExchangeCalendarTimeline timeline = null)
+		{
+			await EnsureCredentialsUpToDate(timeline).ConfigureAwait(false);
+
+			var officeItems = await _dataAccessApi.GetCalendarItems(_globCredentials.AccessToken, from, to).ConfigureAwait(false);
+
+			return officeItems;
+		}
+
+		public async Task<Office365TimeZone> GetTimezoneSetting(ExchangeCalendarTimeline timeline = null)
+		{
+			await EnsureCredentialsUpToDate(timeline).ConfigureAwait(false);
+
+			var timeZone = await _dataAccessApi.GetCalendarTimeZoneSetting(_globCredentials.AccessToken).ConfigureAwait(false);
+
+			return timeZone;
+		}
+
+		private async Task EnsureCredentialsUpToDate(ExchangeCalendarTimeline timeline)
+		{
+			// Renews two minutes early so the token cannot expire during the request that follows.
+			if (_globCredentials.ExpiryDate < DateTimeOffset.UtcNow.Add(TimeSpan.FromMinutes(2)))
+			{
+				// Without a cached token there is nothing to renew silently, so a full sign-in is
+				// needed.
+				if (_globCredentials.TokenCache == null)
+				{
+					await _authentication.AuthenticateAsync().ConfigureAwait(false);
+				}
+				else
+				{
+					await _authentication.RefreshTokenSilentlyAsync(false).ConfigureAwait(false);
+				}
+
+				// Only a supplied timeline gets the renewed credentials persisted; without one
+				// they live only in memory.
+				if (timeline != null)
+				{
+					UpdateTimeline(timeline);
+				}
+			}
+		}
+
+		private void UpdateTimeline(ExchangeCalendarTimeline timeline)
+		{
+			timeline.AccessToken = _globCredentials.AccessToken;
+			timeline.ValidUntilUtc = SharedDateTimeHelper.FormatIso8601(_globCredentials.ExpiryDate);
+			// Stores the token cache bytes widened to ints; this assumes TokenCache is non-null
+			// after either sign-in path.
+			timeline.SerializedTokenCache = _globCredentials.TokenCache.Select(value => (int) value).ToArray();
+			timeline.SerializedTokenCacheFormat = _globCredentials.TokenCacheFormat;
+			// Blocks on the save so the timeline's Timestamp is updated from the saved copy before
+			// the read continues.
+			var savedTimeline = _timelinesMessageClient.SaveTimeline(timeline, CancellationToken.None).Result;
+			timeline.Timestamp = savedTimeline.Timestamp;
+		}
+	}
+}
