@@ -61,6 +61,27 @@ namespace Plugins.CustomTitle
             RegisterEncodingProviderLock = new object();
         }
 
+        /// <summary>
+        /// The full path of the newest recent file whose name matches the filter. The jump list of
+        /// the app id that answered before for this process is asked first; wasCached tells that the
+        /// answer came through it.
+        /// </summary>
+        public (string fileName, bool wasCached) GetRecentFilePathDocument(
+            string fileNameContainsFilter,
+            int processId)
+        {
+            var cachedAutomaticDestination = GetCachedWindowTitle(processId);
+
+            var newestFile = cachedAutomaticDestination != null
+                ? GetNewestRecentFile(cachedAutomaticDestination, fileNameContainsFilter)
+                : GetNewestRecentFiles(fileNameContainsFilter);
+
+            if (newestFile.appId != null)
+                cachedTitles.Set(processId, newestFile.appId);
+
+            return (newestFile.path, cachedAutomaticDestination != null);
+        }
+
         private (
             string appId,
             string path,
