@@ -16,10 +16,10 @@ public static class AuthenticationConstants
   /// </summary>
   public static string[] GraphScopes = new string[4]
   {
-    v.hg(31874),
-    v.hg(32624),
-    v.hg(32579),
-    v.hg(32745)
+    StringDecoder.Decode(31874),
+    StringDecoder.Decode(32624),
+    StringDecoder.Decode(32579),
+    StringDecoder.Decode(32745)
   };
 
 }

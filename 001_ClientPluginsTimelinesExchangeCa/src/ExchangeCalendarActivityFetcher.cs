@@ -1,11 +1,13 @@
-using Oblatix.ManicTime.Client.Plugins;
-using Oblatix.ManicTime.Common.Servers.Repositories;
-using Oblatix.ManicTime.Plugins;
-using Oblatix.ManicTime.Plugins.Activities;
-using Oblatix.ManicTime.Plugins.Groups;
-using Oblatix.ManicTime.Plugins.Timelines;
-using Oblatix.ManicTime.Shared.AppSettings;
-using Oblatix.ManicTime.Shared.ManicTimeGrammar;
+using Finkit.ManicTime.Client.Plugins;
+using Finkit.ManicTime.Common.Servers.Repositories;
+using Finkit.ManicTime.Plugins;
+using Finkit.ManicTime.Plugins.Activities;
+using Finkit.ManicTime.Plugins.Groups;
+using Finkit.ManicTime.Plugins.Timelines;
+using Finkit.ManicTime.Shared.AppSettings;
+using Finkit.ManicTime.Shared.DayStartShifting;
+using Finkit.ManicTime.Shared.Time;
+using Finkit.ManicTime.Shared.ManicTimeGrammar;
 using ManicTime.Office365Calendar;
 using System;
 using System.Collections.Generic;
@@ -45,18 +47,26 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
       public IEnumerable<Activity> Enumerate(Timeline timeline, int startDate, int endDate, string query, DefaultNodeBehavior defaultNodeBehavior)
       {
          var activities = new List<Activity>();
+         // Entities are created through the factory with the timeline passed in, so that each
+         // group or activity is tied to the timeline being enumerated.
+         Group MakeGroup() => _timelineEntityFactory.Create<Group>(timeline);
+         Activity MakeActivity()
+         {
+            var a = _timelineEntityFactory.Create<Activity>(timeline);
+            return a;
+         }
+
+         // Days are read from endDate down to startDate, each from its shifted start to its end.
+         var dayStartShift = _globalAppSettings.GetSnapshot().GetDayStartShift();
+         for (var date = endDate; date >= startDate; date--)
+         {
+            activities.AddRange(ExchangeCalendarImporter.GetEvents((ExchangeCalendarTimeline)timeline, MakeGroup, MakeActivity,
+               date.AsStartDateTime(dayStartShift), date.AsEndDateTime(dayStartShift), _office365CalendarService, _iIpe.Decrypt, dayStartShift));
+         }
          
          //return calendar events ordered by end time
          foreach (var activity in activities.OrderBy(a => a.EndTime))
          {
-            // Entities are created through the factory with the timeline passed in, so that each
-            // group or activity is tied to the timeline being enumerated.
-            Group MakeGroup() => _timelineEntityFactory.Create<Group>(timeline);
-            Activity MakeActivity()
-            {
-               var a = _timelineEntityFactory.Create<Activity>(timeline);
-               return a;
-            }
             yield return activity;
          }
       }

@@ -1,12 +1,13 @@
-using Oblatix.ManicTime.Client.Plugins;
-using Oblatix.ManicTime.Client.Views.DayView;
-using Oblatix.ManicTime.Common.Servers.Repositories;
-using Oblatix.ManicTime.Plugins;
-using Oblatix.ManicTime.Plugins.Activities;
-using Oblatix.ManicTime.Plugins.Folders;
-using Oblatix.ManicTime.Plugins.Timelines;
-using Oblatix.ManicTime.Shared.AppSettings;
-using Oblatix.ManicTime.Shared.Helpers;
+using Finkit.ManicTime.Client.Plugins;
+using Finkit.ManicTime.Client.Views.DayView;
+using Finkit.ManicTime.Common.Servers.Repositories;
+using Finkit.ManicTime.Plugins;
+using Finkit.ManicTime.Plugins.Activities;
+using Finkit.ManicTime.Plugins.Folders;
+using Finkit.ManicTime.Plugins.Timelines;
+using Finkit.ManicTime.Shared.AppSettings;
+using Finkit.ManicTime.Shared.DayStartShifting;
+using Finkit.ManicTime.Shared.Helpers;
 using ManicTime.Office365Calendar;
 using System;
 using System.Collections.Generic;
@@ -50,14 +51,32 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
             var timelines = timelinesWithTimestamps.Keys.ToArray();
 
             // There is one entry per input timeline. An empty input still calls back with an empty
-            // dictionary and a null exception. If building the results throws, the callback is
-            // never reached.
-            onLoadComplete(timelines.ToDictionary(timeline => timeline, 
+            // dictionary and a null exception. If building the results throws, every timeline gets
+            // a null result and the exception is passed to the callback.
+            Dictionary<Timeline, DayViewLoadResult> results;
+            try
+            {
+               results = timelines.ToDictionary(timeline => timeline, 
                 timeline =>
                 {
-                  var activities = new Activity[0];
+                  var activities = ExchangeCalendarImporter.GetEvents(
+                     (ExchangeCalendarTimeline)timeline,
+                     () => _timelineEntityFactory.Create<Finkit.ManicTime.Plugins.Groups.Group>(timeline),
+                     () => _timelineEntityFactory.Create<Activity>(timeline),
+                     fromLocalTime,
+                     toLocalTime,
+                     _office365CalendarService,
+                     _iIpe.Decrypt,
+                     _globalAppSettings.GetSnapshot().GetDayStartShift());
                   return new DayViewLoadResult(activities, new Folder[0], null);
-                }), null);
+                });
+            }
+            catch (Exception ex)
+            {
+               onLoadComplete(timelines.ToDictionary(timeline => timeline, _ => (DayViewLoadResult)null), ex);
+               return;
+            }
+            onLoadComplete(results, null);
          });
       }
    }

@@ -182,6 +182,13 @@ public static class ExchangeCalendarImporter
 				continue;
 			}
 
+			// The query is widened by a day on each side, so timed events outside the shown range
+			// are dropped here, as the cloud path drops them.
+			if (!calendarItem.IsAllDayEvent && (calendarItem.End.ToLocalTime() <= from || calendarItem.Start.ToLocalTime() >= to))
+			{
+				continue;
+			}
+
 			Activity activity = getNewActivity();
 			activity.SourceId = calendarItem.ItemId.Id;
 			activity.DisplayName = calendarItem.Subject +

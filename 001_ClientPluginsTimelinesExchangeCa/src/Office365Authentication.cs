@@ -46,7 +46,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
             var authResult = await pcaBuilt.AcquireTokenInteractive(AuthenticationConstants.GraphScopes)
                 .ExecuteAsync();
 
-            _globalCredentials.SetGlobalCredentials(authResult, _tokenCacheValue, v.hg(31967));
+            _globalCredentials.SetGlobalCredentials(authResult, _tokenCacheValue, StringDecoder.Decode(31967));
         }
 
         /// <summary>
@@ -86,7 +86,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
                         iAccounts.FirstOrDefault())
                     .ExecuteAsync();
 
-                this._globalCredentials.SetGlobalCredentials(authResult, _tokenCacheValue, v.hg(31012));
+                this._globalCredentials.SetGlobalCredentials(authResult, _tokenCacheValue, StringDecoder.Decode(31012));
 				
                 pca = null;
             }

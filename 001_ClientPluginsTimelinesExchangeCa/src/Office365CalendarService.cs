@@ -2,8 +2,8 @@ using System;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using Oblatix.ManicTime.Client.Timelines.Messaging;
-using Oblatix.ManicTime.Shared.Helpers;
+using Finkit.ManicTime.Client.Timelines.Messaging;
+using Finkit.ManicTime.Shared.Helpers;
 using ManicTime.Office365Calendar;
 using ManicTime.Office365Calendar.Models;
 
@@ -56,11 +56,11 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
 		private async Task EnsureCredentialsUpToDate(ExchangeCalendarTimeline timeline)
 		{
 			// Renews two minutes early so the token cannot expire during the request that follows.
-			if (_globCredentials.ExpiryDate < DateTimeOffset.UtcNow.Add(TimeSpan.FromMinutes(2)))
+			if (_globCredentials.ValidUntilUtc < DateTimeOffset.UtcNow.Add(TimeSpan.FromMinutes(2)))
 			{
 				// Without a cached token there is nothing to renew silently, so a full sign-in is
 				// needed.
-				if (_globCredentials.TokenCache == null)
+				if (_globCredentials.SerializedTokenCache == null)
 				{
 					await _authentication.AuthenticateAsync().ConfigureAwait(false);
 				}
@@ -81,11 +81,11 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
 		private void UpdateTimeline(ExchangeCalendarTimeline timeline)
 		{
 			timeline.AccessToken = _globCredentials.AccessToken;
-			timeline.ValidUntilUtc = SharedDateTimeHelper.FormatIso8601(_globCredentials.ExpiryDate);
-			// Stores the token cache bytes widened to ints; this assumes TokenCache is non-null
+			timeline.ValidUntilUtc = SharedDateTimeHelper.FormatIso8601(_globCredentials.ValidUntilUtc);
+			// Stores the token cache bytes widened to ints; this assumes SerializedTokenCache is non-null
 			// after either sign-in path.
-			timeline.SerializedTokenCache = _globCredentials.TokenCache.Select(value => (int) value).ToArray();
-			timeline.SerializedTokenCacheFormat = _globCredentials.TokenCacheFormat;
+			timeline.SerializedTokenCache = _globCredentials.SerializedTokenCache.Select(value => (int) value).ToArray();
+			timeline.SerializedTokenCacheFormat = _globCredentials.SerializedTokenCacheFormat;
 			// Blocks on the save so the timeline's Timestamp is updated from the saved copy before
 			// the read continues.
 			var savedTimeline = _timelinesMessageClient.SaveTimeline(timeline, CancellationToken.None).Result;

@@ -1,4 +1,10 @@
+using System;
+using ClientPlugins.Timelines.GoogleCalendar.Wizard;
+using Finkit.ManicTime.Client;
+using Finkit.ManicTime.Client.ActivityTimelines;
 using Finkit.ManicTime.Common;
+using Finkit.ManicTime.Plugins.Activities;
+using Finkit.ManicTime.Plugins.Timelines;
 using Finkit.ManicTime.Shared.Plugins;
 using Finkit.ManicTime.Shared.Plugins.ServiceProviders.Manager;
 using ManicTime;
@@ -17,6 +23,34 @@ public class GoogleCalendarPlugin
     public const string TimelineTypeName = "ManicTime/GoogleCalendar";
 
     private const string NameTranslationKey = "ManicTime.Plugin.GoogleCalendar.Name";
+
+    public GoogleCalendarPlugin(
+        ITranslator translator,
+        ITimelineTypeRegistry timelineTypeRegistry,
+        ISourceTypeRegistry sourceTypeRegistry,
+        PluginContext pluginContext,
+        GoogleCalendarDayViewLoader loader,
+        Func<AddGoogleCalendarTimelineViewModel> createAddGoogleCalendarTimelineViewModel,
+        GoogleCalendarActivityFetcher googleCalendarActivityFetcher)
+    {
+        var timelineType = new TimelineType(
+                pluginContext.Spec,
+                TimelineTypeName,
+                () => translator.GetTranslation(NameTranslationKey))
+            .WithAllowMultipleInstances(true);
+        timelineTypeRegistry.RegisterTimeline(timelineType);
+        timelineTypeRegistry.RegisterTimelineFactory(TimelineTypeName, () => new GoogleCalendarTimeline(timelineType,
+            TimelineTypeName,
+            translator.GetTranslation(NameTranslationKey),
+            timeline => timeline.TimelineType.GetDefaultDisplayName.Invoke()));
+        timelineTypeRegistry.RegisterTimelineEntityFactory(TimelineTypeName, () => new SingleGroupActivity());
+        sourceTypeRegistry.RegisterSourceType(
+            new SourceType(SourceTypeName, () => translator.GetTranslation(NameTranslationKey), priority: 6)
+                .WithHelpTopic(WebTopics.HelpAddGoogleTimeline));
+        sourceTypeRegistry.RegisterActivityFetcher(SourceTypeName, googleCalendarActivityFetcher);
+        sourceTypeRegistry.RegisterDayViewLoader(SourceTypeName, loader);
+        sourceTypeRegistry.RegisterAddTimelineViewModelFactory(SourceTypeName, createAddGoogleCalendarTimelineViewModel);
+    }
 }
 
 /// <summary>
@@ -38,6 +72,7 @@ public class GoogleCalendarPluginServiceConfigurator : IServiceConfigurator
         services.AddSingleton<GoogleCalendarImporter>();
         services.AddSingleton<GoogleCalendarDayViewLoader>();
         services.AddSingleton<GoogleCalendarActivityFetcher>();
+        services.AddTransient<AddGoogleCalendarTimelineViewModel>();
     }
 
     private readonly PluginContext context;

@@ -1,9 +1,13 @@
+using System;
 using System.Collections.Concurrent;
+using ClientPlugins.Timelines.OutlookCalendar.Wizard;
+using Finkit.ManicTime.Client;
+using Finkit.ManicTime.Client.ActivityTimelines;
 using Finkit.ManicTime.Plugins;
 using Finkit.ManicTime.Plugins.Activities;
-using Finkit.ManicTime.Plugins.Resources;
 using Finkit.ManicTime.Plugins.Timelines;
 using Finkit.ManicTime.Shared.Plugins;
+using Finkit.ManicTime.Shared.Plugins.ServiceProviders.Manager;
 
 namespace ClientPlugins.Timelines.OutlookCalendar
 {
@@ -21,5 +25,32 @@ namespace ClientPlugins.Timelines.OutlookCalendar
         /// This is a resource key for the display name, not the name itself.
         /// </summary>
         private const string TimelineDefaultName = "ManicTime.Plugin.OutlookCalendar.Name";
+
+        public OutlookCalendarPlugin(
+            ITranslator translator,
+            ITimelineTypeRegistry timelineTypeRegistry,
+            ISourceTypeRegistry sourceTypeRegistry,
+            PluginContext pluginContext,
+            OutlookCalendarDayViewLoader loader,
+            Func<AddOutlookCalendarSourceTimelineViewModel> createAddOutlookCalendarSourceTimelineViewModel,
+            OutlookCalendarActivityFetcher outlookCalendarActivityFetcher)
+        {
+            var timelineType = new TimelineType(
+                    pluginContext.Spec,
+                    TimelineTypeName,
+                    () => translator.GetTranslation(TimelineDefaultName))
+                .WithAllowMultipleInstances(true);
+            timelineTypeRegistry.RegisterTimeline(timelineType);
+            timelineTypeRegistry.RegisterTimelineFactory(TimelineTypeName, () => new OutlookCalendarTimeline(timelineType,
+                TimelineTypeName,
+                translator.GetTranslation(TimelineDefaultName),
+                timeline => timeline.TimelineType.GetDefaultDisplayName.Invoke()));
+            timelineTypeRegistry.RegisterTimelineEntityFactory(TimelineTypeName, () => new SingleGroupActivity());
+            sourceTypeRegistry.RegisterSourceType(
+                new SourceType(SourceTypeName, () => translator.GetTranslation(TimelineDefaultName), priority: 5));
+            sourceTypeRegistry.RegisterActivityFetcher(SourceTypeName, outlookCalendarActivityFetcher);
+            sourceTypeRegistry.RegisterDayViewLoader(SourceTypeName, loader);
+            sourceTypeRegistry.RegisterAddTimelineViewModelFactory(SourceTypeName, createAddOutlookCalendarSourceTimelineViewModel);
+        }
     }
 }

@@ -1,15 +1,18 @@
 namespace ClientPlugins.Timelines.OutlookCalendar
 {
+    using ClientPlugins.Timelines.OutlookCalendar.Wizard;
     using ManicTime;
     using Microsoft.Extensions.DependencyInjection;
 
     public class OutlookCalendarPluginServiceConfigurator : IServiceConfigurator
     {
         /// <summary>
-        /// Both services are singletons, so one loader and one fetcher serve every timeline.
+        /// Both services are singletons, so one loader and one fetcher serve every timeline; each
+        /// wizard gets a fresh view model.
         /// </summary>
         public void ConfigureServices(IServiceCollection services)
         {
+            _ = services.AddTransient<AddOutlookCalendarSourceTimelineViewModel>();
             _ = services.AddSingleton<OutlookCalendarDayViewLoader>();
             _ = services.AddSingleton<OutlookCalendarActivityFetcher>();
         }

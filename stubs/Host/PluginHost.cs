@@ -2,6 +2,13 @@
 // configurators, builds one container with the host services, creates every [Plugin] class and
 // exposes what they registered.
 using System.Reflection;
+using Finkit.ManicTime.Client;
+using Finkit.ManicTime.Client.ActivityTimelines;
+using Finkit.ManicTime.Client.Timelines.Messaging;
+using Finkit.ManicTime.Client.Views;
+using Finkit.ManicTime.Common.Localization;
+using Finkit.ManicTime.Common.Servers.Repositories;
+using Finkit.ManicTime.Plugins;
 using Finkit.ManicTime.Shared.AppSettings;
 using ManicTime;
 using ManicTime.Client.Tracker.EventTracking.Handlers.StatusTracking;
@@ -10,6 +17,8 @@ using Microsoft.Extensions.DependencyInjection;
 
 namespace Finkit.ManicTime.Shared.Plugins.ServiceProviders.Manager
 {
+    using Finkit.ManicTime.Shared.Plugins.ServiceProviders;
+
     public class PluginHost : IDisposable
     {
         private readonly ServiceProvider _services;
@@ -22,7 +31,7 @@ namespace Finkit.ManicTime.Shared.Plugins.ServiceProviders.Manager
             Settings = settings;
 
             var services = new ServiceCollection();
-            foreach (var type in pluginAssembly.GetTypes().Where(t => typeof(IServiceConfigurator).IsAssignableFrom(t) && !t.IsAbstract))
+            foreach (var type in LoadableTypes(pluginAssembly).Where(t => typeof(IServiceConfigurator).IsAssignableFrom(t) && !t.IsAbstract))
             {
                 var takesContext = type.GetConstructor([typeof(PluginContext)]) != null;
                 var configurator = (IServiceConfigurator)(takesContext ? Activator.CreateInstance(type, Context) : Activator.CreateInstance(type));
@@ -31,10 +40,18 @@ namespace Finkit.ManicTime.Shared.Plugins.ServiceProviders.Manager
 
             services.AddSingleton(Context);
             services.AddSingleton(settings);
+            services.AddSingleton(Registry);
+            services.AddSingleton<ITimelineTypeRegistry>(Registry);
+            services.AddSingleton<ISourceTypeRegistry>(Registry);
+            services.AddSingleton<ITimelineFactory>(Registry);
+            services.AddSingleton<ITimelineEntityFactory>(Registry);
+            services.AddSingleton<ITranslator>(Translation.Current);
+            services.AddSingleton<TimelinesMessageClient>();
+            services.AddSingleton<IPE>();
             services.AddLogging();
             _services = services.BuildServiceProvider();
 
-            foreach (var type in pluginAssembly.GetTypes().Where(t => t.GetCustomAttribute<PluginAttribute>() != null))
+            foreach (var type in LoadableTypes(pluginAssembly).Where(t => t.GetCustomAttribute<PluginAttribute>() != null))
                 _plugins.Add(CreatePlugin(type));
 
             DocumentRetreivers = _services.GetServices<IDocumentRetreiver>()
@@ -44,6 +61,9 @@ namespace Finkit.ManicTime.Shared.Plugins.ServiceProviders.Manager
         }
 
         public PluginContext Context { get; }
+
+        /// <summary>Timeline types, their factories, source types, loaders, fetchers and wizards, per type name.</summary>
+        public PluginRegistry Registry { get; } = new();
         public GlobalAppSettings Settings { get; }
         public IServiceProvider Services => _services;
         public IReadOnlyList<object> Plugins => _plugins;
@@ -51,6 +71,19 @@ namespace Finkit.ManicTime.Shared.Plugins.ServiceProviders.Manager
         /// <summary>The document retrievers in the order the host asks them.</summary>
         public IReadOnlyList<IDocumentRetreiver> DocumentRetreivers { get; }
         public IReadOnlyList<IApplicationStatusProvider> StatusProviders { get; }
+
+        /// <summary>The assembly's types; without the WPF runtime the views cannot load and are left out.</summary>
+        private static Type[] LoadableTypes(Assembly assembly)
+        {
+            try
+            {
+                return assembly.GetTypes();
+            }
+            catch (ReflectionTypeLoadException ex)
+            {
+                return ex.Types.Where(t => t != null).ToArray();
+            }
+        }
 
         /// <summary>A plug-in's constructor takes services, and Func&lt;T&gt; for a service it creates later.</summary>
         private object CreatePlugin(Type type)

@@ -168,6 +168,8 @@ namespace Finkit.ManicTime.Shared.AppSettings
 
         public IGlobalAppSettingsSnapshot GetSnapshot() => new Snapshot(new Dictionary<string, object>(_values));
 
+        public IGlobalAppSettingsSnapshot GetSnapshot(string userName, bool refresh) => GetSnapshot();
+
         /// <summary>Calls onChanged with each new snapshot; an exception in it is logged and the subscription stays.</summary>
         public IDisposable SafeSubscribe(Action<IGlobalAppSettingsSnapshot> onChanged)
         {
@@ -198,7 +200,9 @@ namespace Finkit.ManicTime.Shared.AppSettings
                 if (!values.TryGetValue(key, out var value) || value == null)
                     return default;
                 var type = Nullable.GetUnderlyingType(typeof(T)) ?? typeof(T);
-                return (T)(value is string text && type != typeof(string) ? Convert.ChangeType(text, type) : value);
+                if (value is string text && type == typeof(TimeSpan))
+                    return (T)(object)TimeSpan.Parse(text);
+                return (T)(value is string other && type != typeof(string) ? Convert.ChangeType(other, type) : value);
             }
 
             public string DataDir() => Get<string>(DataDirKey);

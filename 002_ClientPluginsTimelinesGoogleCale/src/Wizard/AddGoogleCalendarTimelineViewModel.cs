@@ -250,8 +250,8 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
                 if (credential == null)
                     return false;
 
-                timeline = (GoogleCalendarTimeline)this.timelineFactory.Create("Google", "Google Calendar"); 
-                timeline.SourceTypeName = "Google";
+                timeline = (GoogleCalendarTimeline)this.timelineFactory.Create(GoogleCalendarPlugin.TimelineTypeName, "Google Calendar"); 
+                timeline.SourceTypeName = GoogleCalendarPlugin.SourceTypeName;
                 // The session name links the timeline to the credential obtained on this page.
                 timeline.TimelineKey = sessionName;
                 timeline.SourceAddress = "";
