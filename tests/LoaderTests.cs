@@ -1,3 +1,7 @@
+using ClientPlugins.Timelines.ExchangeCalendar;
+using ClientPlugins.Timelines.GoogleCalendar;
+using ClientPlugins.Timelines.OutlookCalendar;
+using Finkit.ManicTime.Plugins.Activities;
 using Plugins.Acrobat;
 using Plugins.BluebeamRevu;
 using Plugins.Brave;
@@ -18,5 +22,19 @@ public class LoaderTests
             test.Host.DocumentRetreivers.Select(r => r.GetType()));
         Assert.IsType<Brave70ApplicationStatusProvider>(Assert.Single(test.Host.StatusProviders));
         Assert.Contains(test.Host.Plugins, p => p is CustomTitlePlugin);
+
+        string[] calendars = [ExchangeCalendarLoaderPluginConstants.TimelineTypeName, GoogleCalendarPlugin.TimelineTypeName, OutlookCalendarPlugin.TimelineTypeName];
+        var registry = test.Host.Registry;
+        Assert.All(calendars, type =>
+        {
+            Assert.True(registry.TimelineTypes[type].AllowMultipleInstances);
+            Assert.Equal(type, registry.TimelineFactories[type]().TypeName);
+            Assert.IsType<SingleGroupActivity>(registry.EntityFactories[type]());
+            Assert.NotNull(registry.SourceTypes[type]);
+            Assert.NotNull(registry.ActivityFetchers[type]);
+            Assert.NotNull(registry.DayViewLoaders[type]);
+            Assert.NotNull(registry.AddTimelineViewModelFactories[type]());
+        });
+        Assert.True(File.Exists(registry.SourceTypes[ExchangeCalendarLoaderPluginConstants.TimelineTypeName].Icon32Path));
     }
 }
