@@ -1,5 +1,5 @@
 // Stand-in for the Google Calendar v3 client (Google.Apis.Calendar.v3, not served) and its server,
-// and for the maker's Google calendar library (ManicTime.GoogleCalendar) over it. The server's
+// and for the maker's Google calendar library over it. The server's
 // accounts come from google.json in the stand-in data folder: {"accounts":[{"accessToken",
 // "calendars":[{"id","summary","description","backgroundColor","colorId","events":[{"id","summary",
 // "location","description","start","end","allDay"}]}]}],"colors":{"1":{"background","foreground"}}}.

@@ -1,4 +1,4 @@
-// Stand-in for the maker's Office 365 calendar library (ManicTime.Office365Calendar) and its server:
+// Stand-in for the maker's Office 365 calendar library and its server:
 // the mailbox whose access token is given, from office365.json in the stand-in data folder:
 // {"mailboxes":[{"accessToken","timeZone","items":[{"id","subject","location","categories":[..],
 // "start","end","allDay"}]}]}, times in the mailbox's time zone.

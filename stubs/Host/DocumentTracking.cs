@@ -104,7 +104,7 @@ namespace Finkit.ManicTime.Common
 {
     public static class SystemDocumentTypes
     {
-        public const string Url = global::ManicTime.Client.Tracker.EventTracking.Publishers.DocumentTracking.KnownDocumentTypes.Url;
+        public const string Url = "Url";
     }
 }
 
