@@ -4,12 +4,12 @@
 // "calendars":[{"id","summary","description","backgroundColor","colorId","events":[{"id","summary",
 // "location","description","start","end","allDay"}]}]}],"colors":{"1":{"background","foreground"}}}.
 // All-day events end on the day after their last day, as the server gives them.
-using System.Globalization;
 using System.Net;
 using Google;
 using Google.Apis.Auth.OAuth2;
 using Google.Apis.Calendar.v3.Data;
 using Google.Apis.Services;
+using Finkit.ManicTime.Shared.Helpers;
 using StandIn;
 
 namespace Google.Apis.Calendar.v3.Data
@@ -143,7 +143,7 @@ namespace ManicTime.GoogleCalendar
                     {
                         Id = calendar.Id,
                         Title = calendar.Summary,
-                        Color = ToArgb(color),
+                        Color = color == null ? unchecked((int)0xFF000000) : ColorHelper.ToArgb(color),
                         CalendarEvents = calendar.Events
                             .Where(e => StandInData.Overlaps(e.Start, e.End, from, to))
                             .Select(e => new CalendarEvent
@@ -171,9 +171,5 @@ namespace ManicTime.GoogleCalendar
                 service.Account(data);
                 return (IDictionary<string, ColorDefinition>)data.Colors;
             });
-
-        private static int ToArgb(string color) => color == null
-            ? unchecked((int)0xFF000000)
-            : unchecked((int)(0xFF000000u | uint.Parse(color.TrimStart('#'), NumberStyles.HexNumber, CultureInfo.InvariantCulture)));
     }
 }

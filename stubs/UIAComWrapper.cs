@@ -75,8 +75,6 @@ namespace UIAComWrapper
 
     public class AutomationElementCollection(IReadOnlyList<AutomationElement> elements) : IEnumerable<AutomationElement>
     {
-        public int Count => elements.Count;
-        public AutomationElement this[int index] => elements[index];
         public IEnumerator<AutomationElement> GetEnumerator() => elements.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }

@@ -80,12 +80,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
 
 		private void UpdateTimeline(ExchangeCalendarTimeline timeline)
 		{
-			timeline.AccessToken = _globCredentials.AccessToken;
-			timeline.ValidUntilUtc = SharedDateTimeHelper.FormatIso8601(_globCredentials.ValidUntilUtc);
-			// Stores the token cache bytes widened to ints; this assumes SerializedTokenCache is non-null
-			// after either sign-in path.
-			timeline.SerializedTokenCache = _globCredentials.SerializedTokenCache.Select(value => (int) value).ToArray();
-			timeline.SerializedTokenCacheFormat = _globCredentials.SerializedTokenCacheFormat;
+			_globCredentials.SetTimelineOptions(timeline);
 			// Blocks on the save so the timeline's Timestamp is updated from the saved copy before
 			// the read continues.
 			var savedTimeline = _timelinesMessageClient.SaveTimeline(timeline, CancellationToken.None).Result;

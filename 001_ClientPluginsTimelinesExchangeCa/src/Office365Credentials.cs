@@ -1,4 +1,5 @@
 using Finkit.ManicTime.Shared;
+using Finkit.ManicTime.Shared.Helpers;
 using Microsoft.Identity.Client;
 using System;
 using System.Linq;
@@ -52,6 +53,20 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
             // 255 keep only their low eight bits.
             SerializedTokenCache = timeline.SerializedTokenCache.Select(a => (byte)a).ToArray();
             SerializedTokenCacheFormat = timeline.SerializedTokenCacheFormat;
+        }
+
+        /// <summary>
+        /// The reverse of SetGlobalCredentialsFromTimelineOptions: stores these credentials in the
+        /// timeline's options.
+        /// </summary>
+        public void SetTimelineOptions(ExchangeCalendarTimeline timeline)
+        {
+            timeline.AccessToken = AccessToken;
+            timeline.ValidUntilUtc = SharedDateTimeHelper.FormatIso8601(ValidUntilUtc);
+            // Stores the token cache bytes widened to ints; this assumes SerializedTokenCache is non-null
+            // after either sign-in path.
+            timeline.SerializedTokenCache = SerializedTokenCache.Select(value => (int) value).ToArray();
+            timeline.SerializedTokenCacheFormat = SerializedTokenCacheFormat;
         }
 
         internal DateTimeOffset ValidUntilUtc { get; private set; }

@@ -105,20 +105,14 @@ namespace Finkit.ManicTime.Common.Win32.COM
 
 namespace Finkit.ManicTime.Client.Timelines.Messaging
 {
-    /// <summary>Saves timelines to the host's store; each save gives the timeline a new timestamp.</summary>
+    /// <summary>The host's timeline saving: each save gives the timeline a new timestamp; no store is kept here.</summary>
     public class TimelinesMessageClient
     {
         private long _lastTimestamp;
 
-        public Dictionary<string, Timeline> SavedTimelines { get; } = new();
-
         public Task<Timeline> SaveTimeline(Timeline timeline, CancellationToken cancellationToken)
         {
-            lock (SavedTimelines)
-            {
-                timeline.Timestamp = ++_lastTimestamp;
-                SavedTimelines[timeline.TimelineKey ?? timeline.DisplayName] = timeline;
-            }
+            timeline.Timestamp = Interlocked.Increment(ref _lastTimestamp);
             return Task.FromResult(timeline);
         }
     }

@@ -59,16 +59,6 @@ namespace Finkit.ManicTime.Shared
             }
         }
 
-        public void Remove(TKey key)
-        {
-            lock (_lock)
-            {
-                var node = Find(key);
-                if (node != null)
-                    _items.Remove(node);
-            }
-        }
-
         private LinkedListNode<(TKey Key, TValue Value, DateTime Added)> Find(TKey key)
         {
             for (var node = _items.First; node != null; node = node.Next)

@@ -1,6 +1,4 @@
 using System;
-using System.Linq;
-using Finkit.ManicTime.Shared.Helpers;
 
 namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
 {
@@ -21,10 +19,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
 
             timeline.DisplayName = Title;
             timeline.UpdateInterval = TimeSpan.FromSeconds(int.Parse(UpdateInterval));
-            timeline.AccessToken = m_credentials.AccessToken;
-            timeline.ValidUntilUtc = SharedDateTimeHelper.FormatIso8601(m_credentials.ValidUntilUtc);
-            timeline.SerializedTokenCache = m_credentials.SerializedTokenCache.Select(value => (int)value).ToArray();
-            timeline.SerializedTokenCacheFormat = m_credentials.SerializedTokenCacheFormat;
+            m_credentials.SetTimelineOptions(timeline);
 
             if (State.EditedTimeline == null)
                 State.AddTimeline(timeline);
