@@ -1,0 +1,15 @@
+using Finkit.ManicTime.Client.Main.Views;
+
+namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
+{
+    /// <summary>
+    /// Interaction logic for AddGoogleCalendarTimelineView.xaml
+    /// </summary>
+    public partial class AddGoogleCalendarTimelineView : ViewControl
+    {
+        public AddGoogleCalendarTimelineView()
+        {
+            this.InitializeComponent();
+        }
+    }
+}
