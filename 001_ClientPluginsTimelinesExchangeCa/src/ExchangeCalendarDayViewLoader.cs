@@ -59,8 +59,13 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
                results = timelines.ToDictionary(timeline => timeline, 
                 timeline =>
                 {
+                  var exchangeTimeline = (ExchangeCalendarTimeline)timeline;
+                  // A timeline without the legacy login is read with its stored Office 365 sign-in.
+                  if (!(exchangeTimeline.Properties.ContainsKey("ExchangeUsername") && exchangeTimeline.Properties.ContainsKey("ExchangeEncryptedPassword"))
+                      && exchangeTimeline.AccessToken != null)
+                     _credentials.SetGlobalCredentialsFromTimelineOptions(exchangeTimeline);
                   var activities = ExchangeCalendarImporter.GetEvents(
-                     (ExchangeCalendarTimeline)timeline,
+                     exchangeTimeline,
                      () => _timelineEntityFactory.Create<Finkit.ManicTime.Plugins.Groups.Group>(timeline),
                      () => _timelineEntityFactory.Create<Activity>(timeline),
                      fromLocalTime,
