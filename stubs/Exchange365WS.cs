@@ -10,10 +10,10 @@ using StandIn;
 namespace Exchange365WS
 {
     public enum DistinguishedFolderIdNameType { calendar }
-    public enum DefaultShapeNamesType { IdOnly, Default, AllProperties }
-    public enum ItemQueryTraversalType { Shallow, SoftDeleted, Associated }
-    public enum DateTimePrecisionType { Seconds, Milliseconds }
-    public enum ResponseClassType { Success, Warning, Error }
+    public enum DefaultShapeNamesType { Default }
+    public enum ItemQueryTraversalType { Shallow }
+    public enum DateTimePrecisionType { Seconds }
+    public enum ResponseClassType { Success, Error }
     public enum ResponseCodeType { NoError, ErrorAccessDenied, ErrorNonExistentMailbox }
 
     public abstract class BaseFolderIdType { }
@@ -116,12 +116,8 @@ namespace Exchange365WS
     {
         public ExchangeServicePortTypeClient(Binding binding, EndpointAddress remoteAddress)
         {
-            Binding = binding;
-            RemoteAddress = remoteAddress;
         }
 
-        public Binding Binding { get; }
-        public EndpointAddress RemoteAddress { get; }
         public ClientCredentials ClientCredentials { get; } = new();
 
         /// <summary>Refuses a wrong user or password; else the calendar items that overlap the view, at most MaxEntriesReturned.</summary>

@@ -2,7 +2,7 @@
 // and for the maker's Google calendar library over it. The server's
 // accounts come from google.json in the stand-in data folder: {"accounts":[{"accessToken",
 // "calendars":[{"id","summary","description","backgroundColor","colorId","events":[{"id","summary",
-// "location","description","start","end","allDay"}]}]}],"colors":{"1":{"background","foreground"}}}.
+// "location","description","start","end","allDay"}]}]}],"colors":{"1":{"background"}}}.
 // All-day events end on the day after their last day, as the server gives them.
 using System.Net;
 using Google;
@@ -17,7 +17,6 @@ namespace Google.Apis.Calendar.v3.Data
     public class ColorDefinition
     {
         public string Background { get; set; }
-        public string Foreground { get; set; }
     }
 
     public class CalendarListEntry

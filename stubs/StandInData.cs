@@ -26,7 +26,6 @@ namespace StandIn
         public string Id { get; set; }
         public string Subject { get; set; }
         public string Location { get; set; }
-        public string Description { get; set; }
         public string[] Categories { get; set; }
         public DateTime Start { get; set; }
         public DateTime End { get; set; }

@@ -7,17 +7,15 @@ namespace UIAComWrapper
 {
     public sealed class ControlType
     {
-        public static readonly ControlType Pane = new("Pane");
-        public static readonly ControlType Button = new("Button");
-        public static readonly ControlType ToolBar = new("ToolBar");
-        public static readonly ControlType Group = new("Group");
-        public static readonly ControlType Edit = new("Edit");
+        public static readonly ControlType Pane = new();
+        public static readonly ControlType Button = new();
+        public static readonly ControlType ToolBar = new();
+        public static readonly ControlType Group = new();
+        public static readonly ControlType Edit = new();
 
-        private ControlType(string programmaticName) => ProgrammaticName = programmaticName;
-
-        public string ProgrammaticName { get; }
-
-        public override string ToString() => ProgrammaticName;
+        private ControlType()
+        {
+        }
     }
 
     public enum TreeScope

@@ -133,16 +133,19 @@ public class ExchangeCalendarTests
             Start = new Office365DateTime { DateTime = start }, End = new Office365DateTime { DateTime = end }
         };
         var day = CalendarHost.Day;
+        // The mailbox's zone is not the machine's: its items' times are given in that zone.
+        var mailbox = TimeZoneInfo.FindSystemTimeZoneById(TimeZoneInfo.Local.Id == "Asia/Tokyo" ? "America/New_York" : "Asia/Tokyo");
+        DateTime InMailbox(DateTime local) => TimeZoneInfo.ConvertTime(local, TimeZoneInfo.Local, mailbox);
         CalendarItem[] items =
         [
-            Item("crossing", day.AddHours(-1), day.AddHours(1)),
-            Item("outside", day.AddDays(1).AddHours(8), day.AddDays(1).AddHours(9)),
+            Item("crossing", InMailbox(day.AddHours(-1)), InMailbox(day.AddHours(1))),
+            Item("outside", InMailbox(day.AddDays(1).AddHours(8)), InMailbox(day.AddDays(1).AddHours(9))),
             Item("today", day, day.AddDays(1), true),
             Item("tomorrow", day.AddDays(1), day.AddDays(2), true),
         ];
 
         var activities = (Activity[])getEvents.Invoke(null, [(Func<Activity>)(() => new Activity()), (Func<Group>)(() => new Group()), items,
-            day, day.AddDays(1), TimeSpan.Zero, new Office365TimeZone { TimeZone = TimeZoneInfo.Local.Id }]);
+            day, day.AddDays(1), TimeSpan.Zero, new Office365TimeZone { TimeZone = mailbox.Id }]);
 
         Assert.Equal(["10 00:00-10 01:00 ExchangeCalendar crossing", "10 00:00-11 00:00 ExchangeCalendar today all-day"], CalendarHost.Lines(activities));
     }

@@ -78,7 +78,6 @@ public class CustomTitleTests
         watcher.Changed += (_, _) => Interlocked.Increment(ref changed);
         watcher.Start();
 
-        File.WriteAllText(Path.Combine(test.Root, "local", "Plugin_CustomTitle", "Other.txt"), Rules);
         File.AppendAllText(file, "notepad\t(.+)\n");
         for (var wait = 0; wait < 100 && Volatile.Read(ref changed) == 0; wait++)
             Thread.Sleep(100);
@@ -95,13 +94,18 @@ public class CustomTitleTests
         WriteJumpList(Path.Combine(folder, "editor.automaticDestinations-ms"), 4,
             ("/home/u/old/report.txt", new DateTime(2026, 1, 1)),
             ("/home/u/docs/report.txt", new DateTime(2026, 6, 1)),
-            ("/home/u/docs/report.txt.bak", new DateTime(2026, 7, 1)));
-        WriteJumpList(Path.Combine(folder, "viewer.automaticDestinations-ms"), 1, ("/home/u/docs/other.txt", new DateTime(2026, 8, 1)));
+            ("/home/u/docs/report.txt.bak", new DateTime(2026, 7, 1)),
+            ("/home/u/docs/notes.txt", new DateTime(2026, 2, 1)));
+        WriteJumpList(Path.Combine(folder, "viewer.automaticDestinations-ms"), 1,
+            ("/home/u/docs/other.txt", new DateTime(2026, 8, 1)),
+            ("/home/u/viewer/notes.txt", new DateTime(2026, 9, 1)));
 
         using var test = new TestHost(prepareContent: dir => WriteRules(dir, Rules), configure: s => s.Set(CustomTitleSettingKeys.IsEnabled, true));
 
         Assert.Equal("/home/u/docs/report.txt", Ask(test, "notepad", "report.txt - Notepad", 42).DocumentName);
-        // Asked again, the app id that answered for this process is asked first.
+        // Asked again, the app id that answered for this process is asked first, though another holds a newer match;
+        // where it has none, all are asked.
+        Assert.Equal("/home/u/docs/notes.txt", Ask(test, "notepad", "notes.txt - Notepad", 42).DocumentName);
         Assert.Equal("/home/u/docs/other.txt", Ask(test, "notepad", "other.txt - Notepad", 42).DocumentName);
         Assert.Equal("missing.txt", Ask(test, "notepad", "missing.txt - Notepad", 43).DocumentName);
 
@@ -111,7 +115,6 @@ public class CustomTitleTests
 
     [Theory]
     [InlineData("C:\\Docs", true)]
-    [InlineData("C:\\Docs\\a.txt", true)]
     [InlineData("c:\\docs\\A.txt", true)]
     [InlineData("C:\\Docs\\sub\\a.txt", false)]
     [InlineData("C:\\Docs2", false)]

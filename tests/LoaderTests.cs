@@ -17,9 +17,12 @@ public class LoaderTests
     {
         using var test = new TestHost();
 
-        Assert.Equal(
-            [typeof(Brave89UrlRetreiver), typeof(Brave92UrlRetreiver), typeof(BluebeamRevuRetriever), typeof(AcrobatRetreiver), typeof(CustomTitleRetreiver)],
-            test.Host.DocumentRetreivers.Select(r => r.GetType()));
+        // Retrievers that share a call order (the two Brave ones; Revu and Acrobat) may come in either order.
+        var order = test.Host.DocumentRetreivers.Select(r => r.GetType()).ToArray();
+        Assert.Equal(5, order.Length);
+        Assert.Equal([typeof(Brave89UrlRetreiver), typeof(Brave92UrlRetreiver)], order[..2].OrderBy(t => t.Name));
+        Assert.Equal([typeof(AcrobatRetreiver), typeof(BluebeamRevuRetriever)], order[2..4].OrderBy(t => t.Name));
+        Assert.Equal(typeof(CustomTitleRetreiver), order[4]);
         Assert.IsType<Brave70ApplicationStatusProvider>(Assert.Single(test.Host.StatusProviders));
         Assert.Contains(test.Host.Plugins, p => p is CustomTitlePlugin);
 

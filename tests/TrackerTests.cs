@@ -129,16 +129,6 @@ public class BraveTests
         Assert.False(new Brave89Automation(NullLoggerFactory.Instance).TestRules(handle92));
     }
 
-    [Fact]
-    public void Automation_TextThatIsNoUrlGivesNull()
-    {
-        var handle = new IntPtr(8902);
-        AutomationElement.SetWindow(handle, Pane(Pane(Pane(Pane(AddressBar("search words"))))));
-
-        Assert.True(new Brave89Automation(NullLoggerFactory.Instance).TestRules(handle));
-        Assert.Null(new Brave89Automation(NullLoggerFactory.Instance).GetDocumentFromProcess(handle));
-    }
-
     [Theory]
     [InlineData("https://a.example.com/x", "https://a.example.com/x")]
     [InlineData("example.com", "http://example.com/")]

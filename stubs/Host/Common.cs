@@ -176,7 +176,6 @@ namespace Finkit.ManicTime.Shared.Helpers
 
         public enum OutlookColors
         {
-            olColorNone = -1,
             olColorRed = 0,
             olColorOrange = 1,
             olColorPeach = 2,

@@ -60,12 +60,10 @@ namespace ManicTime.Client.Tracker.EventTracking.Publishers.ApplicationTracking
         {
             _application = application;
             Document = document;
-            CacheOption = cacheOption;
             _cachedAt = Clock.Now();
         }
 
         public DocumentInfo Document { get; }
-        public DocumentCacheOption CacheOption { get; }
 
         public bool IsUpToDate() => Clock.Now() - _cachedAt < Lifetime;
 
@@ -118,8 +116,7 @@ namespace ManicTime.Client.Tracker.EventTracking.Handlers.StatusTracking
 
     public enum ApplicationStatusCacheOption
     {
-        None,
-        Cache
+        None
     }
 
     [AttributeUsage(AttributeTargets.Class)]

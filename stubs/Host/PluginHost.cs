@@ -28,7 +28,6 @@ namespace Finkit.ManicTime.Shared.Plugins.ServiceProviders.Manager
         {
             var assemblyDir = Path.GetDirectoryName(pluginAssembly.Location);
             Context = new PluginContext(assemblyDir, contentDir, assemblyDir);
-            Settings = settings;
 
             var services = new ServiceCollection();
             foreach (var type in LoadableTypes(pluginAssembly).Where(t => typeof(IServiceConfigurator).IsAssignableFrom(t) && !t.IsAbstract))
@@ -40,7 +39,6 @@ namespace Finkit.ManicTime.Shared.Plugins.ServiceProviders.Manager
 
             services.AddSingleton(Context);
             services.AddSingleton(settings);
-            services.AddSingleton(Registry);
             services.AddSingleton<ITimelineTypeRegistry>(Registry);
             services.AddSingleton<ISourceTypeRegistry>(Registry);
             services.AddSingleton<ITimelineFactory>(Registry);
@@ -64,8 +62,6 @@ namespace Finkit.ManicTime.Shared.Plugins.ServiceProviders.Manager
 
         /// <summary>Timeline types, their factories, source types, loaders, fetchers and wizards, per type name.</summary>
         public PluginRegistry Registry { get; } = new();
-        public GlobalAppSettings Settings { get; }
-        public IServiceProvider Services => _services;
         public IReadOnlyList<object> Plugins => _plugins;
 
         /// <summary>The document retrievers in the order the host asks them.</summary>

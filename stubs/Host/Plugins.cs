@@ -29,7 +29,7 @@ namespace Finkit.ManicTime.Shared.Plugins.ServiceProviders.Manager
             AssemblyDir = assemblyDir;
             ContentDir = contentDir;
             RootPluginFolder = new PluginFolder(rootPluginDir);
-            Spec = new PluginSpec(Path.GetFileName(rootPluginDir));
+            Spec = new PluginSpec();
         }
 
         public string AssemblyDir { get; }
@@ -41,8 +41,6 @@ namespace Finkit.ManicTime.Shared.Plugins.ServiceProviders.Manager
     /// <summary>The plug-in's description as the host read it.</summary>
     public class PluginSpec
     {
-        public PluginSpec(string name) => Name = name;
-        public string Name { get; }
     }
 
     public interface ISpecFile

@@ -14,12 +14,10 @@ namespace Finkit.ManicTime.Plugins.Timelines
     {
         public TimelineType(PluginSpec spec, string typeName, Func<string> getDefaultDisplayName)
         {
-            Spec = spec;
             TypeName = typeName;
             GetDefaultDisplayName = getDefaultDisplayName;
         }
 
-        public PluginSpec Spec { get; }
         public string TypeName { get; }
         public Func<string> GetDefaultDisplayName { get; }
         public bool AllowMultipleInstances { get; private set; }
@@ -41,13 +39,11 @@ namespace Finkit.ManicTime.Plugins.Timelines
         {
             TimelineType = timelineType;
             TypeName = typeName;
-            GenericTypeName = genericTypeName;
             _getDefaultDisplayName = getDefaultDisplayName;
         }
 
         public TimelineType TimelineType { get; }
         public string TypeName { get; }
-        public string GenericTypeName { get; }
         public string TimelineKey { get; set; }
         public string SourceTypeName { get; set; }
         public string SourceAddress { get; set; }
@@ -111,7 +107,6 @@ namespace Finkit.ManicTime.Plugins.Folders
 {
     public class Folder
     {
-        public string DisplayName { get; set; }
     }
 }
 
@@ -119,8 +114,7 @@ namespace Finkit.ManicTime.Shared.ManicTimeGrammar
 {
     public enum DefaultNodeBehavior
     {
-        Include,
-        Exclude
+        Include
     }
 }
 
@@ -144,13 +138,9 @@ namespace Finkit.ManicTime.Client.Views.DayView
         public DayViewLoadResult(Activity[] activities, Folder[] folders, object timestamp)
         {
             Activities = activities;
-            Folders = folders;
-            Timestamp = timestamp;
         }
 
         public Activity[] Activities { get; }
-        public Folder[] Folders { get; }
-        public object Timestamp { get; }
     }
 
     /// <summary>Loads the day view of timelines and answers through onLoadComplete.</summary>
@@ -176,16 +166,11 @@ namespace Finkit.ManicTime.Client.ActivityTimelines
         public SourceType(string name, Func<string> getDisplayName, int priority)
         {
             Name = name;
-            GetDisplayName = getDisplayName;
-            Priority = priority;
         }
 
         public string Name { get; }
-        public Func<string> GetDisplayName { get; }
-        public int Priority { get; }
         public string HelpTopic { get; private set; }
         public string Icon32Path { get; private set; }
-        public Func<string> GetDescription { get; private set; }
 
         public SourceType WithHelpTopic(string helpTopic)
         {
@@ -199,11 +184,7 @@ namespace Finkit.ManicTime.Client.ActivityTimelines
             return this;
         }
 
-        public SourceType WithGetDescription(Func<string> getDescription)
-        {
-            GetDescription = getDescription;
-            return this;
-        }
+        public SourceType WithGetDescription(Func<string> getDescription) => this;
     }
 
     public interface ITimelineTypeRegistry

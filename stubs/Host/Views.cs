@@ -17,7 +17,6 @@ namespace Finkit.ManicTime.Common.Core
 {
     public enum MessageButtons
     {
-        Ok,
         Cancel
     }
 
@@ -58,11 +57,12 @@ namespace Finkit.ManicTime.Client.Views
     {
         public Timeline EditedTimeline { get; set; }
         public List<Timeline> AddedTimelines { get; } = new();
-        public List<Timeline> UpdatedTimelines { get; } = new();
 
         public void AddTimeline(Timeline timeline) => AddedTimelines.Add(timeline);
 
-        public void UpdateTimeline(Timeline timeline) => UpdatedTimelines.Add(timeline);
+        public void UpdateTimeline(Timeline timeline)
+        {
+        }
     }
 
     /// <summary>A page of a wizard that the host shows.</summary>
@@ -110,8 +110,6 @@ namespace Finkit.ManicTime.Client.Views
         public virtual Task<bool> CanMoveToNextPage() => Task.FromResult(true);
 
         public abstract WizardModel<TState> GetNextPage();
-
-        public void Cancel() => OnCancel();
 
         protected virtual void OnCancel()
         {
