@@ -58,15 +58,10 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
 
          // Days are read from endDate down to startDate, each from its shifted start to its end.
          var dayStartShift = _globalAppSettings.GetSnapshot().GetDayStartShift();
-         var exchangeTimeline = (ExchangeCalendarTimeline)timeline;
-         // A timeline without the legacy login is read with its stored Office 365 sign-in.
-         if (!(exchangeTimeline.Properties.ContainsKey("ExchangeUsername") && exchangeTimeline.Properties.ContainsKey("ExchangeEncryptedPassword"))
-             && exchangeTimeline.AccessToken != null)
-            _credentials.SetGlobalCredentialsFromTimelineOptions(exchangeTimeline);
          for (var date = endDate; date >= startDate; date--)
          {
-            activities.AddRange(ExchangeCalendarImporter.GetEvents(exchangeTimeline, MakeGroup, MakeActivity,
-               date.AsStartDateTime(dayStartShift), date.AsEndDateTime(dayStartShift), _office365CalendarService, _iIpe.Decrypt, dayStartShift));
+            activities.AddRange(ExchangeCalendarImporter.GetEvents((ExchangeCalendarTimeline)timeline, MakeGroup, MakeActivity,
+               date.AsStartDateTime(dayStartShift), date.AsEndDateTime(dayStartShift), _office365CalendarService, _credentials, _iIpe.Decrypt, dayStartShift));
          }
          
          //return calendar events ordered by end time

@@ -59,18 +59,14 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
                results = timelines.ToDictionary(timeline => timeline, 
                 timeline =>
                 {
-                  var exchangeTimeline = (ExchangeCalendarTimeline)timeline;
-                  // A timeline without the legacy login is read with its stored Office 365 sign-in.
-                  if (!(exchangeTimeline.Properties.ContainsKey("ExchangeUsername") && exchangeTimeline.Properties.ContainsKey("ExchangeEncryptedPassword"))
-                      && exchangeTimeline.AccessToken != null)
-                     _credentials.SetGlobalCredentialsFromTimelineOptions(exchangeTimeline);
                   var activities = ExchangeCalendarImporter.GetEvents(
-                     exchangeTimeline,
+                     (ExchangeCalendarTimeline)timeline,
                      () => _timelineEntityFactory.Create<Finkit.ManicTime.Plugins.Groups.Group>(timeline),
                      () => _timelineEntityFactory.Create<Activity>(timeline),
                      fromLocalTime,
                      toLocalTime,
                      _office365CalendarService,
+                     _credentials,
                      _iIpe.Decrypt,
                      _globalAppSettings.GetSnapshot().GetDayStartShift());
                   return new DayViewLoadResult(activities, new Folder[0], null);

@@ -28,6 +28,7 @@ public static class ExchangeCalendarImporter
 		DateTime from,
 		DateTime to,
 		Office365CalendarService office365CalenderService,
+		Office365Credentials credentials,
 		Func<string, string> decryptPassword,
 		TimeSpan dayStartShift
 	)
@@ -57,6 +58,8 @@ public static class ExchangeCalendarImporter
 			// fails rather than returning an empty day.
 			throw new Exception("Acess Token for Exchange Calendar plugin not found");
 		}
+		// The service renews from the timeline's stored sign-in rather than signing in anew.
+		credentials.SetGlobalCredentialsFromTimelineOptions(timeline);
 
 		var calendarItems = office365CalenderService.GetCalendarItems(
 			from.AddDays(-1.0),
