@@ -2,6 +2,7 @@ using System.Reflection;
 using ClientPlugins.Timelines.ExchangeCalendar;
 using ClientPlugins.Timelines.ExchangeCalendar.Wizard;
 using ClientPlugins.Timelines.GoogleCalendar;
+using ClientPlugins.Timelines.GoogleCalendar.Wizard;
 using ClientPlugins.Timelines.OutlookCalendar;
 using ClientPlugins.Timelines.OutlookCalendar.Wizard;
 using Finkit.ManicTime.Client.Views;
@@ -222,6 +223,38 @@ public class GoogleCalendarTests
         var activities = calendar.Enumerate(Calendars(calendar, "b"), CalendarHost.Day, CalendarHost.Day.AddDays(1));
 
         Assert.Equal(["Dinner", "Birthday"], activities.Select(a => a.DisplayName));
+    }
+
+    [Fact]
+    public void Wizard_ShowsTheListingsErrorWhenEditingAndInTheStatusPanel()
+    {
+        // No google.json: the server cannot be reached.
+        using var calendar = new CalendarHost();
+        AddGoogleCalendarTimelineViewModel Wizard(Timeline edited)
+        {
+            var wizard = (AddGoogleCalendarTimelineViewModel)calendar.Test.Host.Registry.AddTimelineViewModelFactories[GoogleCalendarPlugin.TimelineTypeName]();
+            wizard.State = new TimelineEditorWizardState { EditedTimeline = edited };
+            return wizard;
+        }
+
+        var edited = Wizard(Calendars(calendar, "a"));
+        edited.OnViewLoaded(false);
+        for (var wait = 0; wait < 100 && edited.Error == null; wait++)
+            Thread.Sleep(100);
+        Assert.NotNull(edited.Error);
+        Assert.False(edited.ConnectionSuccessful);
+
+        // A new timeline whose sign-in finds a stored token: listing fails and the status panel shows.
+        var wizard = Wizard(null);
+        var session = typeof(AddGoogleCalendarTimelineViewModel).GetField("sessionName", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(wizard);
+        var token = Path.Combine(calendar.Test.ContentDir, "Google.Apis.Auth.OAuth2.Responses.TokenResponse-");
+        File.Copy(token + "k", token + session);
+        var shown = new TaskCompletionSource();
+        wizard.PropertyChanged += (_, e) => { if (e.PropertyName == nameof(wizard.ConnectionStatusVisible)) shown.TrySetResult(); };
+        wizard.AuthorizeCommand.Execute();
+        Assert.True(shown.Task.Wait(TimeSpan.FromSeconds(10)));
+        Assert.True(wizard.ConnectionStatusVisible);
+        Assert.NotNull(wizard.Error);
     }
 }
 

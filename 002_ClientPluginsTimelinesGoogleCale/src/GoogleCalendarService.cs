@@ -75,7 +75,7 @@ namespace ClientPlugins.Timelines.GoogleCalendar
 
             // A new CalendarService is built for every call, so the credential is loaded from the
             // file store each time.
-            var calendarService = await this.GetCalendarServiceAsync(timelineKey).ConfigureAwait(false);
+            using var calendarService = await this.GetCalendarServiceAsync(timelineKey).ConfigureAwait(false);
 
             return await GoogleApiService.GetCalendarEventsAsync(
                 calendarService,
@@ -87,7 +87,7 @@ namespace ClientPlugins.Timelines.GoogleCalendar
 
         public async Task<GoogleCalendarListItem[]> GetCalendarList(string timelineKey)
         {
-            var calendarService = await this.GetCalendarServiceAsync(timelineKey).ConfigureAwait(false);
+            using var calendarService = await this.GetCalendarServiceAsync(timelineKey).ConfigureAwait(false);
 
             var calendarList = await GoogleApiService.GetCalendarListAsync(calendarService);
 
@@ -98,7 +98,7 @@ namespace ClientPlugins.Timelines.GoogleCalendar
 
         private async Task InitializeCalendarColorsAsync(string timelineKey)
         {
-            var calendarService = await this.GetCalendarServiceAsync(timelineKey).ConfigureAwait(false);
+            using var calendarService = await this.GetCalendarServiceAsync(timelineKey).ConfigureAwait(false);
 
             this.CalendarColors = await GoogleApiService.GetColorsAsync(calendarService);
         }

@@ -54,8 +54,9 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
                     return;
 
                 connectionStatusVisible = value;
-                // Raises WindowHost and NextEnabled rather than this property, so the Next button
-                // is re-evaluated whenever the status panel appears or hides.
+                // Also raises WindowHost and NextEnabled, so the Next button is re-evaluated
+                // whenever the status panel appears or hides.
+                OnPropertyChanged(nameof(ConnectionStatusVisible));
                 OnPropertyChanged(nameof(WindowHost));
                 OnPropertyChanged(nameof(NextEnabled));
             }
@@ -148,8 +149,15 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
                 Title = string.IsNullOrEmpty(State.EditedTimeline.DisplayName) ? Translation.Current["Google Calendar"] : State.EditedTimeline.DisplayName;
                 
                 // Existing timelines skip sign-in and load their calendars at once, using the
-                // saved TimelineKey as the session.
-                await LoadCalendarList();
+                // saved TimelineKey as the session; an error from listing is shown through Error.
+                try
+                {
+                    await LoadCalendarList();
+                }
+                catch (Exception ex)
+                {
+                    Error = ex;
+                }
             }
 
             // Sign-in is only offered while creating a timeline.
@@ -158,6 +166,9 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
 
         async void Authorize()
         {
+            // Clears the outcome of an earlier attempt, so a retry that succeeds is shown as such.
+            Error = null;
+
             try
             {
                 IsRefreshing = true;
@@ -263,7 +274,7 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
             // Fixed refresh period of 30 minutes for both new and edited timelines.
             timeline.UpdateInterval = TimeSpan.FromMinutes(30);
 
-            var selectedItems = CalendarList.Where((f) => f.IsChecked).ToArray();
+            var selectedItems = (CalendarList ?? new GoogleCalendarListItem[0]).Where((f) => f.IsChecked).ToArray();
 
             // At least one calendar must be ticked; otherwise the page stays and shows the error.
             if (!selectedItems.Any())
