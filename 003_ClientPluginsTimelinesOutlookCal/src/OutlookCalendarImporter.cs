@@ -183,8 +183,8 @@ namespace ClientPlugins.Timelines.OutlookCalendar
                     foreach (var folderColor in outlookCategories)
                     {
                         var group = getNewGroup();
-                        group.SourceId = group.DisplayName;
                         group.DisplayName = Cr(folderColor, "Name", BindingFlags.GetProperty).ToString();
+                        group.SourceId = group.DisplayName;
                         // Category colours are turned into RGB values by the mapping table. An
                         // unmapped colour value throws an ArgumentOutOfRangeException.
                         group.Color = OutlookGroups.MapOutlookColorToColor((int) Cr(folderColor, "Color", BindingFlags.GetProperty)); // System color, must be mapped from oulookcolor to winforms color
@@ -194,6 +194,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar
                     Marshal.ReleaseComObject(outlookCategories);
                 }
                 catch (COMException) { } // Nothing to do
+                catch (TargetInvocationException e) when (e.InnerException is COMException) { }
 
                 // Filter by dates
                 var resctrictionDateRange = "" +
@@ -278,7 +279,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar
                             else
                                 activity.Group = groups.GetGroup(categories);
 
-                            activity.TooltipDescription = ((string.IsNullOrEmpty(body) && string.IsNullOrEmpty(location)) ? "" : !string.IsNullOrEmpty(body) ? !string.IsNullOrEmpty(location) ? "Location: " + body + Environment.NewLine + location : "Location: " + body : location);
+                            activity.TooltipDescription = ((string.IsNullOrEmpty(body) && string.IsNullOrEmpty(location)) ? "" : !string.IsNullOrEmpty(location) ? !string.IsNullOrEmpty(body) ? "Location: " + location + Environment.NewLine + body : "Location: " + location : body);
                             var description = activity.TooltipDescription;
                             activity.DetailsDescription = activity.DisplayName.GetPluginDetailsDescription(description);
                             activity.TooltipDescription = activity.DisplayName.GetPluginTooltipDescription(description);
@@ -304,6 +305,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar
                         Marshal.ReleaseComObject(currentEvent);
                         currentEvent = Cr(restrictedCalendarItems, "GetNext", BindingFlags.InvokeMethod);
                     }
+                    Marshal.ReleaseComObject(restrictedCalendarItems);
                     Marshal.ReleaseComObject(calendarItems);
                     Marshal.ReleaseComObject(outlookCalendarEvents);
                 }
@@ -331,8 +333,8 @@ namespace ClientPlugins.Timelines.OutlookCalendar
             {
                 OutlookApplicationObject = Activator.CreateInstance(Type.GetTypeFromProgID("Outlook.Application"));
 
-                var outlookApplication = Cr(OutlookApplicationObject, "GetNamespace", BindingFlags.GetProperty);
-                var rootFolder = Cr(outlookApplication, "GetDefaultFolder", BindingFlags.GetProperty);
+                var outlookApplication = Cr(OutlookApplicationObject, "GetNamespace", BindingFlags.InvokeMethod, "MAPI");
+                var rootFolder = Cr(outlookApplication, "Folders", BindingFlags.GetProperty);
 
                 var folders = new List<OutlookCalendarFolder>();
                 GetAllCalendarFoldersRecursive(folders, "", rootFolder, 1);
@@ -363,7 +365,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar
                 {
                     var folderType = (int) Cr(folder, "DefaultItemType", BindingFlags.GetProperty);
                     var entryId = Cr(folder, "EntryID", BindingFlags.GetProperty);
-                    var fullFolderName = Cr(folder, "FullFolderPath", BindingFlags.GetProperty);
+                    var fullFolderName = Cr(folder, "Name", BindingFlags.GetProperty);
                     // Only folders whose DefaultItemType is 1 are added to the list. Their name is
                     // the path built from the parent names, joined with "/".
                     if (folderType == 1)
