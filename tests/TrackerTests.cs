@@ -1,3 +1,4 @@
+using System.Reflection;
 using System.Text;
 using ManicTime.Client.Tracker.EventTracking.Handlers.StatusTracking;
 using ManicTime.Client.Tracker.EventTracking.Publishers.ApplicationTracking;
@@ -155,6 +156,9 @@ public class BraveTests
 
         Assert.Null(status.GetApplicationStatus(new ActiveProcess { ProcessName = "chrome", ProductMajorPart = 90 }, IntPtr.Zero));
         Assert.Throws<KeyNotFoundException>(() => status.GetApplicationStatus(new ActiveProcess { ProcessName = "brave", ProductMajorPart = 90 }, IntPtr.Zero));
+        // A window that automation cannot reach counts as not private.
+        var isPrivateMode = typeof(Brave70ApplicationStatusProvider).GetMethod("IsPrivateMode", BindingFlags.NonPublic | BindingFlags.Instance);
+        Assert.False((bool)isPrivateMode.Invoke(status, [new IntPtr(404)]));
         Assert.Null(test.Retriever<Brave92UrlRetreiver>().GetDocument(new ApplicationInfo { ProcessName = "chrome", ProductMajorPart = 90 }));
         Assert.Throws<KeyNotFoundException>(() => test.Retriever<Brave89UrlRetreiver>().GetDocument(new ApplicationInfo { ProcessName = "brave", ProductMajorPart = 90 }));
     }

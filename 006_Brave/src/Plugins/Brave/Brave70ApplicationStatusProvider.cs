@@ -30,17 +30,17 @@ namespace Plugins.Brave
         /// </summary>
         private bool IsPrivateMode(IntPtr windowHandle)
         {
-            var mainNode = UIAComWrapper.AutomationElement.FromHandle(windowHandle);
-
-            // A window with no automation element or an empty name cannot be classified and is
-            // treated as not private.
-            if (mainNode == null || string.IsNullOrEmpty(mainNode.Current.Name))
-            {
-                return false;
-            }
-
             try
             {
+                var mainNode = UIAComWrapper.AutomationElement.FromHandle(windowHandle);
+
+                // A window with no automation element or an empty name cannot be classified and is
+                // treated as not private.
+                if (mainNode == null || string.IsNullOrEmpty(mainNode.Current.Name))
+                {
+                    return false;
+                }
+
                 return IsPrivateModeEn(windowHandle, mainNode.Current.Name);
             }
             catch (Exception ex)
