@@ -9,10 +9,10 @@ namespace Plugins.Tests;
 public class CustomTitleTests
 {
     private const string Rules =
-        "-- process\tgroup pattern\t\t\tname pattern\t\tname replacement\tgroup replacement\n" +
+        "-- process\tgroup pattern\t\t\tname pattern\t\tgroup replacement\tname replacement\n" +
         "notepad\t(.+) - Notepad\n" +
         "code\t^\\[(.*)\\] .*$\n" +
-        "code\t^(.+) - Visual Studio Code$\t\t\t^(.+) - Visual Studio Code$\t\tfile $1\tproject $1\n";
+        "code\t^(.+) - Visual Studio Code$\t\t\t^(.+) - Visual Studio Code$\t\tproject $1\tfile $1\n";
 
     private static string LocalRules(string contentDir) => Path.Combine(contentDir, "Plugin_CustomTitle\\Rules.txt");
 

@@ -259,8 +259,8 @@ namespace Plugins.CustomTitle
 							ProcessName = tokens[0].Trim(),
 							GroupPattern = tokens[1].Trim(),
 							NamePattern = GetPart(tokens, 4),
-							GroupReplacement = GetPart(tokens, 7),
-							NameReplacement = GetPart(tokens, 6),
+							GroupReplacement = GetPart(tokens, 6),
+							NameReplacement = GetPart(tokens, 7),
 						};
 					})
 					.ToArray();

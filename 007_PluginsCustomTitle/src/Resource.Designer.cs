@@ -52,7 +52,7 @@ namespace Plugins.CustomTitle {
         /// </summary>
         internal static string Text {
             get {
-                return ResourceManager.GetString("Title", resourceCulture);
+                return ResourceManager.GetString("Text", resourceCulture);
             }
         }
     }
