@@ -249,10 +249,12 @@ public class GoogleCalendarTests
         var session = typeof(AddGoogleCalendarTimelineViewModel).GetField("sessionName", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(wizard);
         var token = Path.Combine(calendar.Test.ContentDir, "Google.Apis.Auth.OAuth2.Responses.TokenResponse-");
         File.Copy(token + "k", token + session);
-        var shown = new TaskCompletionSource();
-        wizard.PropertyChanged += (_, e) => { if (e.PropertyName == nameof(wizard.ConnectionStatusVisible)) shown.TrySetResult(); };
+        var shown = false;
+        wizard.PropertyChanged += (_, e) => shown |= e.PropertyName == nameof(wizard.ConnectionStatusVisible);
         wizard.AuthorizeCommand.Execute();
-        Assert.True(shown.Task.Wait(TimeSpan.FromSeconds(10)));
+        for (var wait = 0; wait < 100 && !shown; wait++)
+            Thread.Sleep(100);
+        Assert.True(shown);
         Assert.True(wizard.ConnectionStatusVisible);
         Assert.NotNull(wizard.Error);
     }
