@@ -160,8 +160,7 @@ public class ExchangeCalendarTests
 
         wizard.TestConnectionCommand.Execute();
 
-        for (var wait = 0; wait < 100 && !wizard.ConnectionStatusVisible; wait++)
-            Thread.Sleep(100);
+        TestHost.WaitFor(() => wizard.ConnectionStatusVisible);
         Assert.True(wizard.ConnectionStatusVisible);
         Assert.NotNull(wizard.Error);
         Assert.False(wizard.IsAuthSuccess);
@@ -239,8 +238,7 @@ public class GoogleCalendarTests
 
         var edited = Wizard(Calendars(calendar, "a"));
         edited.OnViewLoaded(false);
-        for (var wait = 0; wait < 100 && edited.Error == null; wait++)
-            Thread.Sleep(100);
+        TestHost.WaitFor(() => edited.Error != null);
         Assert.NotNull(edited.Error);
         Assert.False(edited.ConnectionSuccessful);
 
@@ -252,8 +250,7 @@ public class GoogleCalendarTests
         var shown = false;
         wizard.PropertyChanged += (_, e) => shown |= e.PropertyName == nameof(wizard.ConnectionStatusVisible);
         wizard.AuthorizeCommand.Execute();
-        for (var wait = 0; wait < 100 && !shown; wait++)
-            Thread.Sleep(100);
+        TestHost.WaitFor(() => shown);
         Assert.True(shown);
         Assert.True(wizard.ConnectionStatusVisible);
         Assert.NotNull(wizard.Error);

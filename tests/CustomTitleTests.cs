@@ -79,8 +79,7 @@ public class CustomTitleTests
         watcher.Start();
 
         File.AppendAllText(file, "notepad\t(.+)\n");
-        for (var wait = 0; wait < 100 && Volatile.Read(ref changed) == 0; wait++)
-            Thread.Sleep(100);
+        TestHost.WaitFor(() => Volatile.Read(ref changed) > 0);
         watcher.Stop();
 
         Assert.True(changed > 0);

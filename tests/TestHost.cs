@@ -46,6 +46,13 @@ public sealed class TestHost : IDisposable
 
     public T Retriever<T>() => Host.DocumentRetreivers.OfType<T>().Single();
 
+    /// <summary>Waits up to ten seconds for what a background step sets.</summary>
+    public static void WaitFor(Func<bool> done)
+    {
+        for (var wait = 0; wait < 100 && !done(); wait++)
+            Thread.Sleep(100);
+    }
+
     public void Dispose()
     {
         Host.Dispose();
