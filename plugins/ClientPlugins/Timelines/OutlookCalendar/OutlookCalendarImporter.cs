@@ -127,8 +127,8 @@ namespace ClientPlugins.Timelines.OutlookCalendar
 
             // Only the first comma-separated category is used. For example, "Work, Travel" selects
             // the group named "Work". An unknown name falls back to the default group.
-            var fullCategories = categories.Split(',').First().Trim();
-            return this.FirstOrDefault(g => g.DisplayName == fullCategories) ?? DefaultGroup;
+            var firstCategory = categories.Split(',').First().Trim();
+            return this.FirstOrDefault(g => g.DisplayName == firstCategory) ?? DefaultGroup;
         }
 
     }
@@ -141,14 +141,14 @@ namespace ClientPlugins.Timelines.OutlookCalendar
         /// </summary>
         public static Activity[] GetEvents(List<OutlookCalendar> outlookCalendars, bool useCategories, Func<Group> getNewGroup, Func<Activity> getNewActivity, DateTime from, DateTime to, TimeSpan dayStartShift)
         {
-            object OutlookApplicationObject = null;
+            object outlookApplication = null;
             try
             {
                 try
                 {
                     try
                     {
-                        OutlookApplicationObject = MarshalEx.GetActiveObject("Outlook.Application");
+                        outlookApplication = MarshalEx.GetActiveObject("Outlook.Application");
                     }
                     catch (FileNotFoundException e)
                     {
@@ -158,7 +158,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar
                             throw;
 
                         ApplicationLog.WriteError(e);
-                        OutlookApplicationObject = MarshalEx.GetActiveObject("Outlook.Application");
+                        outlookApplication = MarshalEx.GetActiveObject("Outlook.Application");
                     }
                 }
                 catch (COMException e)
@@ -166,28 +166,28 @@ namespace ClientPlugins.Timelines.OutlookCalendar
                     ApplicationLog.WriteError(e);
                     // When no running instance can be obtained, a new application instance is
                     // created instead.
-                    OutlookApplicationObject = Activator.CreateInstance(Type.GetTypeFromProgID("Outlook.Application"));
+                    outlookApplication = Activator.CreateInstance(Type.GetTypeFromProgID("Outlook.Application"));
                 }
 
-                var outlookApplication = Cr(OutlookApplicationObject, "GetNamespace", BindingFlags.InvokeMethod, "MAPI");
+                var mapiNamespace = InvokeMember(outlookApplication, "GetNamespace", BindingFlags.InvokeMethod, "MAPI");
                 var activities = new List<Activity>();
                 var groups = new OutlookGroups();
 
-                var outlookFolders = Cr(OutlookApplicationObject, "GetNamespace", BindingFlags.InvokeMethod, "MAPI");
+                var outlookFolders = InvokeMember(outlookApplication, "GetNamespace", BindingFlags.InvokeMethod, "MAPI");
                 try
                 {
                     // Category groups are built once and shared by all calendars. If reading the
                     // categories raises a COMException, the list stays empty and every event falls
                     // back to its calendar's default group.
-                    var outlookCategories = (System.Collections.IEnumerable) Cr(outlookFolders, "Categories", BindingFlags.GetProperty);
-                    foreach (var folderColor in outlookCategories)
+                    var outlookCategories = (System.Collections.IEnumerable) InvokeMember(outlookFolders, "Categories", BindingFlags.GetProperty);
+                    foreach (var outlookCategory in outlookCategories)
                     {
                         var group = getNewGroup();
-                        group.DisplayName = Cr(folderColor, "Name", BindingFlags.GetProperty).ToString();
+                        group.DisplayName = InvokeMember(outlookCategory, "Name", BindingFlags.GetProperty).ToString();
                         group.SourceId = group.DisplayName;
                         // Category colours are turned into RGB values by the mapping table. An
                         // unmapped colour value throws an ArgumentOutOfRangeException.
-                        group.Color = OutlookGroups.MapOutlookColorToColor((int) Cr(folderColor, "Color", BindingFlags.GetProperty)); // System color, must be mapped from oulookcolor to winforms color
+                        group.Color = OutlookGroups.MapOutlookColorToColor((int) InvokeMember(outlookCategory, "Color", BindingFlags.GetProperty)); // System color, must be mapped from oulookcolor to winforms color
                         group.DisplayKey = group.DisplayName;
                         groups.Add(group);
                     }
@@ -197,28 +197,27 @@ namespace ClientPlugins.Timelines.OutlookCalendar
                 catch (TargetInvocationException e) when (e.InnerException is COMException) { }
 
                 // Filter by dates
-                var resctrictionDateRange = "" +
-                                               "[Start] <= '" + to.ToString("g") + "' " +
-                                               "And [End] >= '" + from.ToString("g") + "'";
+                var restrictionDateRange = "[Start] <= '" + to.ToString("g") + "' " +
+                                           "And [End] >= '" + from.ToString("g") + "'";
 
                 foreach (var outlookCalendar in outlookCalendars)
                 {
                     // A calendar without an id reads the user's default calendar folder. Otherwise
                     // the folder is looked up by its entry id.
                     var outlookCalendarEvents = outlookCalendar.OutlookCalendarId == null
-                        ? Cr(outlookFolders, "GetDefaultFolder", BindingFlags.InvokeMethod, ColorHelper.OutlookDefaultFolders.olFolderCalendar)
-                        : Cr(outlookApplication, "GetFolderFromID", BindingFlags.InvokeMethod, outlookCalendar.OutlookCalendarId);
-                    var calendarItems = Cr(outlookCalendarEvents, "Items", BindingFlags.InvokeMethod);
+                        ? InvokeMember(outlookFolders, "GetDefaultFolder", BindingFlags.InvokeMethod, ColorHelper.OutlookDefaultFolders.olFolderCalendar)
+                        : InvokeMember(mapiNamespace, "GetFolderFromID", BindingFlags.InvokeMethod, outlookCalendar.OutlookCalendarId);
+                    var calendarItems = InvokeMember(outlookCalendarEvents, "Items", BindingFlags.InvokeMethod);
                     // Sort runs before IncludeRecurrences and Restrict, because Outlook only
                     // expands recurring items reliably on a collection sorted by Start. Changing
                     // this order can drop or repeat occurrences.
-                    Cr(calendarItems, "Sort", BindingFlags.InvokeMethod, "[Start]", false);
-                    Cr(calendarItems, "IncludeRecurrences", BindingFlags.SetProperty, true);
+                    InvokeMember(calendarItems, "Sort", BindingFlags.InvokeMethod, "[Start]", false);
+                    InvokeMember(calendarItems, "IncludeRecurrences", BindingFlags.SetProperty, true);
                     // The date filter works on the date-range string built above, formatted with
                     // the current culture's "g" pattern. The overlap test below repeats the check
                     // on exact DateTime values.
-                    var restrictedCalendarItems = Cr(calendarItems, "Restrict", BindingFlags.InvokeMethod, resctrictionDateRange);
-                    var currentEvent = Cr(restrictedCalendarItems, "GetFirst", BindingFlags.InvokeMethod);
+                    var restrictedCalendarItems = InvokeMember(calendarItems, "Restrict", BindingFlags.InvokeMethod, restrictionDateRange);
+                    var currentEvent = InvokeMember(restrictedCalendarItems, "GetFirst", BindingFlags.InvokeMethod);
 
                     var group = getNewGroup.Invoke();
                     group.DisplayName = outlookCalendar.Name;
@@ -235,19 +234,19 @@ namespace ClientPlugins.Timelines.OutlookCalendar
                     // next is fetched, so COM references do not pile up over a long range.
                     while (currentEvent != null)
                     {
-                        var start = (DateTime)Cr(currentEvent, "Start", BindingFlags.GetProperty);
-                        var end = (DateTime)Cr(currentEvent, "End", BindingFlags.GetProperty);
-                        var allDayEvent = (bool)Cr(currentEvent, "AllDayEvent", BindingFlags.GetProperty);
+                        var start = (DateTime)InvokeMember(currentEvent, "Start", BindingFlags.GetProperty);
+                        var end = (DateTime)InvokeMember(currentEvent, "End", BindingFlags.GetProperty);
+                        var allDayEvent = (bool)InvokeMember(currentEvent, "AllDayEvent", BindingFlags.GetProperty);
                         // An all-day event is kept only if its unshifted start falls on or before
                         // the day that contains from, after from is shifted by dayStartShift.
                         // Timed events must overlap the range and have a positive length, so
                         // zero-length items are dropped.
                         if ((!allDayEvent && start <= to && end >= from && start < end) || (allDayEvent && start.FromUnshiftedDateTime() <= from.AsStartDate(dayStartShift)))
                         {
-                            var subject = Cr(currentEvent, "Subject", BindingFlags.GetProperty).ToString();
-                            var body = Cr(currentEvent, "Body", BindingFlags.GetProperty).ToString();
-                            var location = Cr(currentEvent, "Location", BindingFlags.GetProperty).ToString();
-                            var uniqueId = Cr(currentEvent, "EntryID", BindingFlags.GetProperty).ToString();
+                            var subject = InvokeMember(currentEvent, "Subject", BindingFlags.GetProperty).ToString();
+                            var body = InvokeMember(currentEvent, "Body", BindingFlags.GetProperty).ToString();
+                            var location = InvokeMember(currentEvent, "Location", BindingFlags.GetProperty).ToString();
+                            var uniqueId = InvokeMember(currentEvent, "EntryID", BindingFlags.GetProperty).ToString();
 
                             var activity = getNewActivity();
                             activity.SourceId = uniqueId;
@@ -255,7 +254,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar
                             // example, "Standup" with location "Room 4" becomes "Standup (Room
                             // 4)".
                             activity.DisplayName = subject + (string.IsNullOrEmpty(location) ? "" : " (" + location + ")");
-                            var categories = Cr(currentEvent, "Categories", BindingFlags.GetProperty).ToString();
+                            var categories = InvokeMember(currentEvent, "Categories", BindingFlags.GetProperty).ToString();
                             if (useCategories)
                             {
                                 var category = subject;
@@ -303,7 +302,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar
                             activities.Add(activity);
                         }
                         Marshal.ReleaseComObject(currentEvent);
-                        currentEvent = Cr(restrictedCalendarItems, "GetNext", BindingFlags.InvokeMethod);
+                        currentEvent = InvokeMember(restrictedCalendarItems, "GetNext", BindingFlags.InvokeMethod);
                     }
                     Marshal.ReleaseComObject(restrictedCalendarItems);
                     Marshal.ReleaseComObject(calendarItems);
@@ -311,15 +310,15 @@ namespace ClientPlugins.Timelines.OutlookCalendar
                 }
 
                 Marshal.ReleaseComObject(outlookFolders);
-                Marshal.ReleaseComObject(outlookApplication);
+                Marshal.ReleaseComObject(mapiNamespace);
 
                 return activities.ToArray();
             }
             finally
             {
                 // Make sure outlook is released before we return activities, so Outlook can be restarted if it is closed at that point
-                if (OutlookApplicationObject != null)
-                    Marshal.ReleaseComObject(OutlookApplicationObject);
+                if (outlookApplication != null)
+                    Marshal.ReleaseComObject(outlookApplication);
             }
         }
         /// <summary>
@@ -328,18 +327,18 @@ namespace ClientPlugins.Timelines.OutlookCalendar
         /// </summary>
         public static List<OutlookCalendarFolder> GetAllCalendarFolders()
         {
-            object OutlookApplicationObject = null;
+            object outlookApplication = null;
             try
             {
-                OutlookApplicationObject = Activator.CreateInstance(Type.GetTypeFromProgID("Outlook.Application"));
+                outlookApplication = Activator.CreateInstance(Type.GetTypeFromProgID("Outlook.Application"));
 
-                var outlookApplication = Cr(OutlookApplicationObject, "GetNamespace", BindingFlags.InvokeMethod, "MAPI");
-                var rootFolder = Cr(outlookApplication, "Folders", BindingFlags.GetProperty);
+                var mapiNamespace = InvokeMember(outlookApplication, "GetNamespace", BindingFlags.InvokeMethod, "MAPI");
+                var rootFolder = InvokeMember(mapiNamespace, "Folders", BindingFlags.GetProperty);
 
                 var folders = new List<OutlookCalendarFolder>();
                 GetAllCalendarFoldersRecursive(folders, "", rootFolder, 1);
 
-                Marshal.ReleaseComObject(outlookApplication);
+                Marshal.ReleaseComObject(mapiNamespace);
                 Marshal.ReleaseComObject(rootFolder);
 
                 return folders;
@@ -347,8 +346,8 @@ namespace ClientPlugins.Timelines.OutlookCalendar
             finally
             {
                 // Make sure outlook is released before we return calendar, so Outlook can be restarted if it is closed at that point
-                if (OutlookApplicationObject != null)
-                    Marshal.ReleaseComObject(OutlookApplicationObject);
+                if (outlookApplication != null)
+                    Marshal.ReleaseComObject(outlookApplication);
             }
         }
 
@@ -358,30 +357,30 @@ namespace ClientPlugins.Timelines.OutlookCalendar
         /// </summary>
         private static void GetAllCalendarFoldersRecursive(List<OutlookCalendarFolder> folders, string parentName, dynamic parentFolder, int recursionLevel)
         {
-            var folder = Cr(parentFolder, "GetFirst", BindingFlags.InvokeMethod);
+            var folder = InvokeMember(parentFolder, "GetFirst", BindingFlags.InvokeMethod);
             while (folder != null)
             {
                 try
                 {
-                    var folderType = (int) Cr(folder, "DefaultItemType", BindingFlags.GetProperty);
-                    var entryId = Cr(folder, "EntryID", BindingFlags.GetProperty);
-                    var fullFolderName = Cr(folder, "Name", BindingFlags.GetProperty);
+                    var folderType = (int) InvokeMember(folder, "DefaultItemType", BindingFlags.GetProperty);
+                    var entryId = InvokeMember(folder, "EntryID", BindingFlags.GetProperty);
+                    var folderName = InvokeMember(folder, "Name", BindingFlags.GetProperty);
                     // Only folders whose DefaultItemType is 1 are added to the list. Their name is
                     // the path built from the parent names, joined with "/".
                     if (folderType == 1)
                     {
                         folders.Add(new OutlookCalendarFolder
                         {
-                            Name = string.IsNullOrEmpty(parentName) ? fullFolderName.ToString() : parentName + "/" + (fullFolderName == null ? null : fullFolderName.ToString()),
+                            Name = string.IsNullOrEmpty(parentName) ? folderName.ToString() : parentName + "/" + (folderName == null ? null : folderName.ToString()),
                             Id = entryId.ToString()
                         });
                     }
 
-                    var subFolders = Cr(folder, "Folders", BindingFlags.GetProperty);
+                    var subFolders = InvokeMember(folder, "Folders", BindingFlags.GetProperty);
                     // The walk always descends into listed folders. Other folders are searched
                     // only at recursion levels 1 and 2, which bounds how deep the tree is scanned.
                     if (folderType == 1 || recursionLevel <= 2)
-                        GetAllCalendarFoldersRecursive(folders, string.IsNullOrEmpty(parentName) ? fullFolderName.ToString() : parentName + "/" + (fullFolderName == null ? null : fullFolderName.ToString()), subFolders, recursionLevel + 1);
+                        GetAllCalendarFoldersRecursive(folders, string.IsNullOrEmpty(parentName) ? folderName.ToString() : parentName + "/" + (folderName == null ? null : folderName.ToString()), subFolders, recursionLevel + 1);
 
                     Marshal.ReleaseComObject(subFolders);
                 }
@@ -394,7 +393,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar
                     // The current folder is released before GetNext is called, so each sibling
                     // holds only one reference at a time.
                     Marshal.ReleaseComObject(folder);
-                    folder = Cr(parentFolder, "GetNext", BindingFlags.InvokeMethod);
+                    folder = InvokeMember(parentFolder, "GetNext", BindingFlags.InvokeMethod);
                 }
             }
         }
@@ -403,7 +402,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar
         /// Late-bound call through reflection, so no Outlook interop types are referenced. Errors
         /// raised inside the member arrive wrapped by InvokeMember.
         /// </summary>
-        private static dynamic Cr(object o, string commandName, BindingFlags flags, params object[] args)
+        private static dynamic InvokeMember(object o, string commandName, BindingFlags flags, params object[] args)
         {
             return o.GetType().InvokeMember(commandName, flags, null, o, args);
         }
