@@ -13,8 +13,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 
-using Exception = System.Exception;
-
 namespace ClientPlugins.Timelines.ExchangeCalendar
 {
    /// <summary>
@@ -26,18 +24,18 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
       private readonly ITimelineEntityFactory _timelineEntityFactory;
       private readonly Office365Credentials _credentials;
       private readonly Office365CalendarService _office365CalendarService;
-      private readonly IPE _iIpe;
+      private readonly IPE _ipe;
       private readonly GlobalAppSettings _globalAppSettings;
       public ExchangeCalendarActivityFetcher(ITimelineEntityFactory timelineEntityFactory,
                                               Office365Credentials credentials,
-                                              Office365CalendarService office365CalenderService,
-                                              IPE iIpe,
+                                              Office365CalendarService office365CalendarService,
+                                              IPE ipe,
                                               GlobalAppSettings globalAppSettings)
       {
          _timelineEntityFactory = timelineEntityFactory;
          _credentials = credentials;
-         _office365CalendarService = office365CalenderService;
-         _iIpe = iIpe;
+         _office365CalendarService = office365CalendarService;
+         _ipe = ipe;
          _globalAppSettings = globalAppSettings;
       }
       /// <summary>
@@ -50,18 +48,14 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
          // Entities are created through the factory with the timeline passed in, so that each
          // group or activity is tied to the timeline being enumerated.
          Group MakeGroup() => _timelineEntityFactory.Create<Group>(timeline);
-         Activity MakeActivity()
-         {
-            var a = _timelineEntityFactory.Create<Activity>(timeline);
-            return a;
-         }
+         Activity MakeActivity() => _timelineEntityFactory.Create<Activity>(timeline);
 
          // Days are read from endDate down to startDate, each from its shifted start to its end.
          var dayStartShift = _globalAppSettings.GetSnapshot().GetDayStartShift();
          for (var date = endDate; date >= startDate; date--)
          {
             activities.AddRange(ExchangeCalendarImporter.GetEvents((ExchangeCalendarTimeline)timeline, MakeGroup, MakeActivity,
-               date.AsStartDateTime(dayStartShift), date.AsEndDateTime(dayStartShift), _office365CalendarService, _credentials, _iIpe.Decrypt, dayStartShift));
+               date.AsStartDateTime(dayStartShift), date.AsEndDateTime(dayStartShift), _office365CalendarService, _credentials, _ipe.Decrypt, dayStartShift));
          }
          
          //return calendar events ordered by end time

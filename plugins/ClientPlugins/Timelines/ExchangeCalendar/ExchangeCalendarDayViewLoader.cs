@@ -24,19 +24,19 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
       private readonly ITimelineEntityFactory _timelineEntityFactory;
       private readonly Office365Credentials _credentials;
       private readonly Office365CalendarService _office365CalendarService;
-      private readonly IPE _iIpe;
+      private readonly IPE _ipe;
       private readonly GlobalAppSettings _globalAppSettings;
 
       public ExchangeCalendarDayViewLoader(ITimelineEntityFactory timelineEntityFactory,
                                            Office365Credentials credentials,
-                                           Office365CalendarService office365CalenderService,
-                                           IPE iIpe,
+                                           Office365CalendarService office365CalendarService,
+                                           IPE ipe,
                                            GlobalAppSettings globalAppSettings)
       {
          _timelineEntityFactory = timelineEntityFactory;
          _credentials = credentials;
-         _office365CalendarService = office365CalenderService;
-         _iIpe = iIpe;
+         _office365CalendarService = office365CalendarService;
+         _ipe = ipe;
          _globalAppSettings = globalAppSettings;
       }
       public void BeginLoad(Dictionary<Timeline, object> timelinesWithTimestamps, DateTime fromLocalTime, DateTime toLocalTime,
@@ -67,7 +67,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
                      toLocalTime,
                      _office365CalendarService,
                      _credentials,
-                     _iIpe.Decrypt,
+                     _ipe.Decrypt,
                      _globalAppSettings.GetSnapshot().GetDayStartShift());
                   return new DayViewLoadResult(activities, new Folder[0], null);
                 });

@@ -27,7 +27,7 @@ public static class ExchangeCalendarImporter
 		Func<Activity> getNewActivity,
 		DateTime from,
 		DateTime to,
-		Office365CalendarService office365CalenderService,
+		Office365CalendarService office365CalendarService,
 		Office365Credentials credentials,
 		Func<string, string> decryptPassword,
 		TimeSpan dayStartShift
@@ -35,11 +35,11 @@ public static class ExchangeCalendarImporter
 	{
 		// A stored username and encrypted password take precedence; the access token is only
 		// checked when either is missing.
-		if (timeline.Properties.TryGetValue("ExchangeUsername", out var username) && timeline.Properties.TryGetValue("ExchangeEncryptedPassword", out var en))
+		if (timeline.Properties.TryGetValue("ExchangeUsername", out var username) && timeline.Properties.TryGetValue("ExchangeEncryptedPassword", out var encryptedPassword))
 		{
 			var source = ExchangeCalendarService.GetCalendarItems(
 				(string)username,
-				decryptPassword((string)en),
+				decryptPassword((string)encryptedPassword),
 				from.AddDays(-1.0),
 				to.AddDays(1.0)
 			);
@@ -61,13 +61,13 @@ public static class ExchangeCalendarImporter
 		// The service renews from the timeline's stored sign-in rather than signing in anew.
 		credentials.SetGlobalCredentialsFromTimelineOptions(timeline);
 
-		var calendarItems = office365CalenderService.GetCalendarItems(
+		var calendarItems = office365CalendarService.GetCalendarItems(
 			from.AddDays(-1.0),
 			to.AddDays(1.0),
 			timeline
 		).Result;
 
-		var office365TimeZone = office365CalenderService.GetTimezoneSetting(
+		var office365TimeZone = office365CalendarService.GetTimezoneSetting(
 			timeline
 		).Result;
 
@@ -86,7 +86,7 @@ public static class ExchangeCalendarImporter
 	private static Activity[] GetEvents(
 		Func<Activity> getNewActivity,
 		Func<Group> getNewGroup,
-		CalendarItem[] cals,
+		CalendarItem[] calendarItems,
 		DateTime from,
 		DateTime to,
 		TimeSpan dayStartShift,
@@ -104,8 +104,7 @@ public static class ExchangeCalendarImporter
 		group.SourceId = "ExchangeCalendar";
 		group.Color = ColorHelper.RgbValuesToColor(78, 151, 180);
 
-		CalendarItem[] array = cals;
-		foreach (CalendarItem calendarItem in array)
+		foreach (CalendarItem calendarItem in calendarItems)
 		{
 			// An all-day event is kept only when it starts exactly at the shifted start of the
 			// viewed day, so adjacent days fetched by the widened query are dropped.
@@ -161,7 +160,7 @@ public static class ExchangeCalendarImporter
 	private static Activity[] GetEvents(
 		Func<Activity> getNewActivity,
 		Func<Group> getNewGroup,
-		CalendarItemType[] cals,
+		CalendarItemType[] calendarItems,
 		DateTime from,
 		DateTime to,
 		TimeSpan dayStartShift
@@ -175,8 +174,7 @@ public static class ExchangeCalendarImporter
 		group.SourceId = "ExchangeCalendar";
 		group.Color = ColorHelper.RgbValuesToColor(78, 151, 180);
 
-		CalendarItemType[] array = cals;
-		foreach (CalendarItemType calendarItem in array)
+		foreach (CalendarItemType calendarItem in calendarItems)
 		{
 			// Same day filter as for cloud items, but the server's start time is converted to
 			// local time first.

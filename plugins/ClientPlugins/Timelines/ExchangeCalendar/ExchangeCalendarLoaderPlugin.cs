@@ -18,8 +18,7 @@ using ManicTime;
 namespace ClientPlugins.Timelines.ExchangeCalendar;
 
 /// <summary>
-/// The source type and the timeline type share one name, and the registrations below use that same
-/// string inline.
+/// The source type and the timeline type share one name.
 /// </summary>
 public class ExchangeCalendarLoaderPluginConstants
 {
@@ -46,26 +45,26 @@ public class ExchangeCalendarPlugin
 		// Multiple instances are allowed so several calendars can each have their own timeline.
 		var timelineType = new TimelineType(
 				pluginContext.Spec,
-				"ManicTime/ExchangeCalendar",
-				() => translator.GetTranslation("ManicTime.Plugin.ExchangeCalendar.Name"))
+				ExchangeCalendarLoaderPluginConstants.TimelineTypeName,
+				() => translator.GetTranslation(NameKey))
 				.WithAllowMultipleInstances(true);
 		timelineTypeRegistry.RegisterTimeline(timelineType);
 
 		// Display name is resolved lazily from the timeline type, so it follows the current
 		// translation.
-		timelineTypeRegistry.RegisterTimelineFactory("ManicTime/ExchangeCalendar", () => new ExchangeCalendarTimeline(timelineType,
-			"ManicTime/ExchangeCalendar",
-			translator.GetTranslation("ManicTime.Plugin.ExchangeCalendar.Name"),
+		timelineTypeRegistry.RegisterTimelineFactory(ExchangeCalendarLoaderPluginConstants.TimelineTypeName, () => new ExchangeCalendarTimeline(timelineType,
+			ExchangeCalendarLoaderPluginConstants.TimelineTypeName,
+			translator.GetTranslation(NameKey),
 			timeline => timeline.TimelineType.GetDefaultDisplayName.Invoke()));
 
 		// Each entity of this timeline is a single-group activity, matching the one shared group
 		// the importer assigns.
-		timelineTypeRegistry.RegisterTimelineEntityFactory("ManicTime/ExchangeCalendar", () => new SingleGroupActivity());
+		timelineTypeRegistry.RegisterTimelineEntityFactory(ExchangeCalendarLoaderPluginConstants.TimelineTypeName, () => new SingleGroupActivity());
 		// Priority orders this source among the other source types offered when adding a timeline.
 		sourceTypeRegistry.RegisterSourceType(
 			new SourceType(
-				"ManicTime/ExchangeCalendar",
-				() => translator.GetTranslation("ManicTime.Plugin.ExchangeCalendar.Name"),
+				ExchangeCalendarLoaderPluginConstants.SourceTypeName,
+				() => translator.GetTranslation(NameKey),
 				priority: 7)
 			.WithHelpTopic(WebTopics.HelpAddExchangeTimeline)
 			.WithIcon32Path(pluginContext.RootPluginFolder.GetItem<ISpecFile>("ExchangeCalendar.png").Path)
@@ -73,9 +72,9 @@ public class ExchangeCalendarPlugin
 		);
 		// The fetcher, day view loader and add-timeline view model are all keyed by the same type
 		// name as the registered source.
-		sourceTypeRegistry.RegisterActivityFetcher("ManicTime/ExchangeCalendar", exchangeCalendarActivityFetcher);
-		sourceTypeRegistry.RegisterDayViewLoader("ManicTime/ExchangeCalendar", loader);
-		sourceTypeRegistry.RegisterAddTimelineViewModelFactory("ManicTime/ExchangeCalendar", createAddExchangeCalendarSourceTimelineViewModel);
+		sourceTypeRegistry.RegisterActivityFetcher(ExchangeCalendarLoaderPluginConstants.SourceTypeName, exchangeCalendarActivityFetcher);
+		sourceTypeRegistry.RegisterDayViewLoader(ExchangeCalendarLoaderPluginConstants.SourceTypeName, loader);
+		sourceTypeRegistry.RegisterAddTimelineViewModelFactory(ExchangeCalendarLoaderPluginConstants.SourceTypeName, createAddExchangeCalendarSourceTimelineViewModel);
 	}
 }
 

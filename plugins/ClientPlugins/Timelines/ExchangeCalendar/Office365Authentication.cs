@@ -76,19 +76,17 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
 
                 // Reading the accounts triggers the before-access callback, which fills the cache;
                 // the after-access hook is attached only afterwards.
-                var iAccounts = await pca.GetAccountsAsync().ConfigureAwait(false);
+                var accounts = await pca.GetAccountsAsync().ConfigureAwait(false);
                 pca.UserTokenCache.SetAfterAccess(OnAfterAccessToken);
 
                 // With no stored account, FirstOrDefault gives null and MSAL asks for interaction,
                 // which falls through to the interactive branch.
                 var authResult = await pca.AcquireTokenSilent(
                         AuthenticationConstants.GraphScopes,
-                        iAccounts.FirstOrDefault())
+                        accounts.FirstOrDefault())
                     .ExecuteAsync();
 
-                this._globalCredentials.SetGlobalCredentials(authResult, _tokenCacheValue, StringDecoder.Decode(31012));
-				
-                pca = null;
+                _globalCredentials.SetGlobalCredentials(authResult, _tokenCacheValue, StringDecoder.Decode(31012));
             }
             catch (Exception x)
             {

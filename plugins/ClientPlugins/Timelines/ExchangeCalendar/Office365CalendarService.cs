@@ -16,17 +16,17 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
 	public class Office365CalendarService
 	{
 		private readonly Office365Authentication _authentication;
-		private readonly Office365Credentials _globCredentials;
+		private readonly Office365Credentials _globalCredentials;
 		private readonly TimelinesMessageClient _timelinesMessageClient;
 		private readonly DataAccessApi _dataAccessApi;
 
 		public Office365CalendarService(
-			Office365Credentials globCredentials,
+			Office365Credentials globalCredentials,
 			Office365Authentication authentication,
 			TimelinesMessageClient timelinesMessageClient,
 			DataAccessApi dataAccessApi)
 		{
-			_globCredentials = globCredentials;
+			_globalCredentials = globalCredentials;
 			_authentication = authentication;
 			_timelinesMessageClient = timelinesMessageClient;
 			_dataAccessApi = dataAccessApi;
@@ -39,28 +39,24 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
 		{
 			await EnsureCredentialsUpToDate(timeline).ConfigureAwait(false);
 
-			var officeItems = await _dataAccessApi.GetCalendarItems(_globCredentials.AccessToken, from, to).ConfigureAwait(false);
-
-			return officeItems;
+			return await _dataAccessApi.GetCalendarItems(_globalCredentials.AccessToken, from, to).ConfigureAwait(false);
 		}
 
 		public async Task<Office365TimeZone> GetTimezoneSetting(ExchangeCalendarTimeline timeline = null)
 		{
 			await EnsureCredentialsUpToDate(timeline).ConfigureAwait(false);
 
-			var timeZone = await _dataAccessApi.GetCalendarTimeZoneSetting(_globCredentials.AccessToken).ConfigureAwait(false);
-
-			return timeZone;
+			return await _dataAccessApi.GetCalendarTimeZoneSetting(_globalCredentials.AccessToken).ConfigureAwait(false);
 		}
 
 		private async Task EnsureCredentialsUpToDate(ExchangeCalendarTimeline timeline)
 		{
 			// Renews two minutes early so the token cannot expire during the request that follows.
-			if (_globCredentials.ValidUntilUtc < DateTimeOffset.UtcNow.Add(TimeSpan.FromMinutes(2)))
+			if (_globalCredentials.ValidUntilUtc < DateTimeOffset.UtcNow.Add(TimeSpan.FromMinutes(2)))
 			{
 				// Without a cached token there is nothing to renew silently, so a full sign-in is
 				// needed.
-				if (_globCredentials.SerializedTokenCache == null)
+				if (_globalCredentials.SerializedTokenCache == null)
 				{
 					await _authentication.AuthenticateAsync().ConfigureAwait(false);
 				}
@@ -80,7 +76,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
 
 		private void UpdateTimeline(ExchangeCalendarTimeline timeline)
 		{
-			_globCredentials.SetTimelineOptions(timeline);
+			_globalCredentials.SetTimelineOptions(timeline);
 			// Blocks on the save so the timeline's Timestamp is updated from the saved copy before
 			// the read continues.
 			var savedTimeline = _timelinesMessageClient.SaveTimeline(timeline, CancellationToken.None).Result;

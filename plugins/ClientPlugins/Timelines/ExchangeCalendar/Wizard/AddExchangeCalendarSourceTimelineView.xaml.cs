@@ -142,16 +142,16 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
             ITimelineEntityFactory timelineEntityFactory,
             Office365Credentials credentials,
             Office365Authentication authentication,
-            Office365CalendarService office365CalenderService,
-            global::Finkit.ManicTime.Common.Servers.Repositories.IPE iIpe,
+            Office365CalendarService office365CalendarService,
+            global::Finkit.ManicTime.Common.Servers.Repositories.IPE ipe,
             global::Finkit.ManicTime.Shared.AppSettings.GlobalAppSettings globalAppSettings)
         {
             m_timelineFactory = timelineFactory;
             m_entityFactory = timelineEntityFactory;
             m_credentials = credentials;
-            this.m_authentication = authentication;
-            m_calendarService = office365CalenderService;
-            m_ipe = iIpe;
+            m_authentication = authentication;
+            m_calendarService = office365CalendarService;
+            m_ipe = ipe;
             m_globalAppSettings = globalAppSettings;
             Name = Finkit.ManicTime.Common.Localization.Translation.Current["ExchangeCalendar_Name"];
             Title = Finkit.ManicTime.Common.Localization.Translation.Current["ExchangeCalendar_Name"];
@@ -180,14 +180,13 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
 
                 // Editing assumes the timeline is an ExchangeCalendarTimeline. Any other type
                 // throws InvalidCastException.
-                var exchangeCalenderTimeline = (ExchangeCalendarTimeline)State.EditedTimeline;
+                var exchangeCalendarTimeline = (ExchangeCalendarTimeline)State.EditedTimeline;
 
                 // Credentials are copied from the timeline options only when it already holds an
                 // access token.
-                if (exchangeCalenderTimeline.AccessToken != null)
+                if (exchangeCalendarTimeline.AccessToken != null)
                 {
-                    m_credentials.SetGlobalCredentialsFromTimelineOptions(
-                        (ExchangeCalendarTimeline)State.EditedTimeline);
+                    m_credentials.SetGlobalCredentialsFromTimelineOptions(exchangeCalendarTimeline);
                 }
 
                 // The edited timeline's interval is shown in seconds. A 15-minute TimeSpan becomes
