@@ -66,16 +66,12 @@ namespace ClientPlugins.Timelines.GoogleCalendar
                                 // start shift. Timed events are always kept.
                                 if (a.IsAllDay)
                                 {
-                                    var start = a.StartTime;
-
-                                    if (start.DateTime.FromUnshiftedDateTime() > from.AsStartDate((TimeSpan)dayStartShift))
+                                    if (a.StartTime.DateTime.FromUnshiftedDateTime() > from.AsStartDate(dayStartShift))
                                     {
                                         return false;
                                     }
 
-                                    var end = a.EndTime;
-
-                                    return end.DateTime.FromUnshiftedDateTime() >= to.AsStartDate((TimeSpan)dayStartShift);
+                                    return a.EndTime.DateTime.FromUnshiftedDateTime() >= to.AsStartDate(dayStartShift);
                                 }
 
                                 return true;

@@ -49,9 +49,9 @@ public class OutlookCalendarActivityFetcher : IActivityFetcher
                 () => _timelineEntityFactory.Create<Finkit.ManicTime.Plugins.Groups.Group>(outlookCalendarTimeline),
                 () => _timelineEntityFactory.Create<Activity>(outlookCalendarTimeline),
                 Finkit.ManicTime.Common.WindowsDayStartShiftHelper.AsStartDateTime(endResultDate,
-                    (TimeSpan)savedDayStartShift),
-                Finkit.ManicTime.Common.WindowsDayStartShiftHelper.AsEndDateTime(endResultDate, (TimeSpan)savedDayStartShift),
-                (TimeSpan)savedDayStartShift);
+                    savedDayStartShift),
+                Finkit.ManicTime.Common.WindowsDayStartShiftHelper.AsEndDateTime(endResultDate, savedDayStartShift),
+                savedDayStartShift);
 
             // Within a day, events are yielded latest end time first, matching the newest-first
             // order across days.

@@ -54,7 +54,7 @@ public class OutlookCalendarDayViewLoader : IDayViewLoader
                                 outlookCalendarTimeline.UseCategories,
                                 () => _timelineEntityFactory.Create<Finkit.ManicTime.Plugins.Groups.Group>(outlookCalendarTimeline),
                                 () => _timelineEntityFactory.Create<Finkit.ManicTime.Plugins.Activities.Activity>(outlookCalendarTimeline),
-                                fromLocalTime, toLocalTime, (TimeSpan)_globalAppSettings.GetSnapshot().GetDayStartShift()), new Folder[0], null)), null);
+                                fromLocalTime, toLocalTime, _globalAppSettings.GetSnapshot().GetDayStartShift()), new Folder[0], null)), null);
                     }
                     catch (Exception exception)
                     {

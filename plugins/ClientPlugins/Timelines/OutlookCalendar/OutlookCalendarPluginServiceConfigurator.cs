@@ -12,9 +12,9 @@ namespace ClientPlugins.Timelines.OutlookCalendar
         /// </summary>
         public void ConfigureServices(IServiceCollection services)
         {
-            _ = services.AddTransient<AddOutlookCalendarSourceTimelineViewModel>();
-            _ = services.AddSingleton<OutlookCalendarDayViewLoader>();
-            _ = services.AddSingleton<OutlookCalendarActivityFetcher>();
+            services.AddTransient<AddOutlookCalendarSourceTimelineViewModel>();
+            services.AddSingleton<OutlookCalendarDayViewLoader>();
+            services.AddSingleton<OutlookCalendarActivityFetcher>();
         }
     }
 }

@@ -119,7 +119,7 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
             {
                 // Only a new timeline needs a credential from this page; an edited timeline is
                 // already authorized through its TimelineKey, so only Error decides.
-                if ((State.EditedTimeline == null) ? (credential == null) : false)
+                if (State.EditedTimeline == null && credential == null)
                     return false;
 
                 return Error == null;
