@@ -30,22 +30,22 @@ public class CustomTitleTests
 
         // Old user rules replace the default file.
         var oldRules = "notepad\t(.+) - Notepad";
-        using (var test = new TestHost(configure: s => File.WriteAllText(Path.Combine(s.GetSnapshot().DataDir(), PluginConstants.JumpListRecentFileRetrieverIllegalSignatureFileName), oldRules)))
+        using (var test = new TestHost(configure: s => File.WriteAllText(Path.Combine(s.GetSnapshot().DataDir(), PluginConstants.OldRulesFileName), oldRules)))
         {
             Assert.Equal(oldRules, File.ReadAllText(LocalRules(test.ContentDir)));
-            Assert.False(File.Exists(Path.Combine(test.DataDir, PluginConstants.JumpListRecentFileRetrieverIllegalSignatureFileName)));
+            Assert.False(File.Exists(Path.Combine(test.DataDir, PluginConstants.OldRulesFileName)));
         }
 
         // An old file with the default text is dropped; local edits win over an old file.
         using (var test = new TestHost(
             prepareContent: dir => WriteRules(dir, Rules),
-            configure: s => File.WriteAllText(Path.Combine(s.GetSnapshot().DataDir(), PluginConstants.JumpListRecentFileRetrieverIllegalSignatureFileName), oldRules)))
+            configure: s => File.WriteAllText(Path.Combine(s.GetSnapshot().DataDir(), PluginConstants.OldRulesFileName), oldRules)))
         {
             Assert.Equal(Rules.Replace("\n", Environment.NewLine), File.ReadAllText(LocalRules(test.ContentDir)));
-            Assert.True(File.Exists(Path.Combine(test.DataDir, PluginConstants.JumpListRecentFileRetrieverIllegalSignatureFileName)));
+            Assert.True(File.Exists(Path.Combine(test.DataDir, PluginConstants.OldRulesFileName)));
         }
-        using (var test = new TestHost(configure: s => File.WriteAllText(Path.Combine(s.GetSnapshot().DataDir(), PluginConstants.JumpListRecentFileRetrieverIllegalSignatureFileName), Resource.Text)))
-            Assert.False(File.Exists(Path.Combine(test.DataDir, PluginConstants.JumpListRecentFileRetrieverIllegalSignatureFileName)));
+        using (var test = new TestHost(configure: s => File.WriteAllText(Path.Combine(s.GetSnapshot().DataDir(), PluginConstants.OldRulesFileName), Resource.Text)))
+            Assert.False(File.Exists(Path.Combine(test.DataDir, PluginConstants.OldRulesFileName)));
     }
 
     [Fact]

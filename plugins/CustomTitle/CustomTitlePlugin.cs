@@ -17,7 +17,6 @@ public class CustomTitlePlugin : IDisposable
     public CustomTitlePlugin(GlobalAppSettings appSettings, JumpListRecentFileRetriever jumpListRecentFileRetriever,
         CustomTitleRetreiver customTitleRetreiver)
     {
-        IGlobalAppSettingsSnapshot snapshot;
         _jumpListRecentFileRetriever = jumpListRecentFileRetriever;
         // The subscription is kept so Dispose can stop further setting changes reaching the
         // retriever.
@@ -26,8 +25,8 @@ public class CustomTitlePlugin : IDisposable
         // Runs before the migration, so a fresh install has a target file and the move below only
         // happens when the target is still the default marker.
         EnsureRulesFileExists(_customTitleRetreiver.GetLocalRulesFilePath());
-        snapshot = appSettings.GetSnapshot();
-        MigrateRulesFile(Path.Combine(snapshot.DataDir(), PluginConstants.JumpListRecentFileRetrieverIllegalSignatureFileName),
+        var snapshot = appSettings.GetSnapshot();
+        MigrateRulesFile(Path.Combine(snapshot.DataDir(), PluginConstants.OldRulesFileName),
             _customTitleRetreiver.GetLocalRulesFilePath());
         ApplySettings(snapshot);
     }

@@ -16,11 +16,10 @@ public class CustomTitlePluginServiceConfigurator : IServiceConfigurator
 
     public void ConfigureServices(IServiceCollection services)
     {
-        CustomTitleRetreiver customTitleRetreiver;
         // One retriever instance is shared: the title retriever gets it here and the plugin
         // receives the same object from the container.
         var jumpListRecentFileRetriever = new JumpListRecentFileRetriever();
-        customTitleRetreiver = new CustomTitleRetreiver(_pluginContext.AssemblyDir, _pluginContext.ContentDir, jumpListRecentFileRetriever);
+        var customTitleRetreiver = new CustomTitleRetreiver(_pluginContext.AssemblyDir, _pluginContext.ContentDir, jumpListRecentFileRetriever);
         services.AddSingleton(customTitleRetreiver);
         // The same object is registered both under its own type and as IDocumentRetreiver, so both
         // lookups reach a single instance.

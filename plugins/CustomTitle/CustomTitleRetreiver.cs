@@ -118,9 +118,9 @@ namespace Plugins.CustomTitle
 						{
 							if (rule.NameReplacement != null)
 							{
-								if (!TryRemove(application.WindowTitle, rule.NamePattern, rule.NameReplacement, out var tmp))
+								if (!TryRemove(application.WindowTitle, rule.NamePattern, rule.NameReplacement, out var name))
 									continue;
-								documentName = tmp;
+								documentName = name;
 							}
 							else
 							{

@@ -28,17 +28,12 @@ namespace Plugins.CustomTitle
         private readonly string[] ignoredApplications = new[] { "pdf", "xls" };
 
         private readonly Dictionary<string, AutomaticDestinationWithTimestamp> cachedAutomaticDestinations;
-        private readonly LruCache<int, string> cachedTitles;
+        private readonly LruCache<int, string> cachedAppIds;
 
-        private readonly object RegisterEncodingProviderLock;
-        private bool CodePagesEncodingProviderRegistered = false;
+        private readonly object registerEncodingProviderLock;
+        private bool codePagesEncodingProviderRegistered = false;
 
-        private bool _IsEnabled;
-        public bool IsEnabled
-        {
-            get { return _IsEnabled; }
-            private set { _IsEnabled = value; }
-        }
+        public bool IsEnabled { get; private set; }
 
         public void SetIsEnabled(
             bool enabled)
@@ -54,11 +49,11 @@ namespace Plugins.CustomTitle
         public JumpListRecentFileRetriever()
         {
             cachedAutomaticDestinations = new Dictionary<string, AutomaticDestinationWithTimestamp>();
-            cachedTitles = new LruCache<int, string>(
+            cachedAppIds = new LruCache<int, string>(
                 maxCacheItems: 10,
                 cacheExpiration: lruCacheTimeout
             );
-            RegisterEncodingProviderLock = new object();
+            registerEncodingProviderLock = new object();
         }
 
         /// <summary>
@@ -70,14 +65,14 @@ namespace Plugins.CustomTitle
             string fileNameContainsFilter,
             int processId)
         {
-            var cachedAutomaticDestination = GetCachedWindowTitle(processId);
+            var cachedAutomaticDestination = GetCachedAutomaticDestination(processId);
 
             var newestFile = cachedAutomaticDestination != null
                 ? GetNewestRecentFile(cachedAutomaticDestination, fileNameContainsFilter)
                 : GetNewestRecentFiles(fileNameContainsFilter);
 
             if (newestFile.appId != null)
-                cachedTitles.Set(processId, newestFile.appId);
+                cachedAppIds.Set(processId, newestFile.appId);
 
             return (newestFile.path, cachedAutomaticDestination != null);
         }
@@ -92,7 +87,7 @@ namespace Plugins.CustomTitle
         {
             UpdateCachedJumplists();
 
-            return GetNewestTitle(
+            return GetNewestMatchingFile(
                 fileNameContainsFilter,
                 cachedAutomaticDestinations
                     .Values
@@ -113,38 +108,38 @@ namespace Plugins.CustomTitle
                 changedAutomaticDestination: changedAutomaticDestination
             );
 
-            var files = GetNewestTitle(
+            var newestFile = GetNewestMatchingFile(
                 fileNameContainsFilter,
                 changedAutomaticDestination
             );
 
             // If the changed list has no match, every cached list is searched, which also rescans
             // the folder.
-            return files.path == null
+            return newestFile.path == null
                 ? GetNewestRecentFiles(
                     fileNameContainsFilter: fileNameContainsFilter
                 )
-                : files;
+                : newestFile;
         }
 
         /// <summary>
-        /// Returns null when the handle has no entry or that app's list has since been evicted from
+        /// Returns null when the process has no entry or that app's list has since been evicted from
         /// the dictionary.
         /// </summary>
-        private AutomaticDestinationWithTimestamp GetCachedWindowTitle(
-            int windowHandle
+        private AutomaticDestinationWithTimestamp GetCachedAutomaticDestination(
+            int processId
         )
         {
-            var applicationPath = cachedTitles.GetValueOrDefault(
-                windowHandle
+            var appId = cachedAppIds.GetValueOrDefault(
+                processId
             );
 
-            if (applicationPath == null)
+            if (appId == null)
                 return null;
 
             return cachedAutomaticDestinations
                .GetValueOrDefault(
-                   key: applicationPath
+                   key: appId
                );
         }
 
@@ -153,7 +148,7 @@ namespace Plugins.CustomTitle
             string path,
             DateTimeOffset? lastModified
         )
-        GetNewestTitle(
+        GetNewestMatchingFile(
             string fileNameContainsFilter,
             params AutomaticDestinationWithTimestamp[] automaticDestinations)
         {
@@ -266,13 +261,13 @@ namespace Plugins.CustomTitle
 
         private void EnsureCodePagesEncodingProviderRegistered()
         {
-            lock (RegisterEncodingProviderLock)
+            lock (registerEncodingProviderLock)
             {
-                if (CodePagesEncodingProviderRegistered)
+                if (codePagesEncodingProviderRegistered)
                     return;
 
                 Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
-                CodePagesEncodingProviderRegistered = true;
+                codePagesEncodingProviderRegistered = true;
             }
         }
 

@@ -6,7 +6,7 @@ public static class PluginConstants
     /// The rules file that older versions kept in the data folder; it is moved to the local rules
     /// file at start.
     /// </summary>
-    public const string JumpListRecentFileRetrieverIllegalSignatureFileName = "Plugin_CustomTitle_Rules.txt";
+    public const string OldRulesFileName = "Plugin_CustomTitle_Rules.txt";
 }
 
 public static class CustomTitleSettingKeys
