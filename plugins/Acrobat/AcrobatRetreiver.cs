@@ -32,22 +32,22 @@ public class AcrobatRetreiver : DocumentRetreiverBase
     private DocumentInfo AcrobatInfo()
     {
         object acro = null;
-        object app = null;
+        object avDoc = null;
         object pddoc = null;
-        object cAVInfo = null;
+        object pdDocInfo = null;
 
         try
         {
             acro = Activator.CreateInstance(Type.GetTypeFromProgID("AcroExch.App"));
-            app = InvokeMember(acro, "GetActiveDoc", BindingFlags.InvokeMethod);
-            if (app == null)
+            avDoc = InvokeMember(acro, "GetActiveDoc", BindingFlags.InvokeMethod);
+            if (avDoc == null)
             {
                 ApplicationLog.WriteInfo("Can't get Acrobat Active Document.");
                 return null;
             }
-            pddoc = InvokeMember(app, "GetPDDoc", BindingFlags.InvokeMethod);
-            cAVInfo = InvokeMember(pddoc, "GetInfo", BindingFlags.InvokeMethod);
-            object doctitle = InvokeMember(cAVInfo, "Title", BindingFlags.GetProperty);
+            pddoc = InvokeMember(avDoc, "GetPDDoc", BindingFlags.InvokeMethod);
+            pdDocInfo = InvokeMember(pddoc, "GetInfo", BindingFlags.InvokeMethod);
+            object doctitle = InvokeMember(pdDocInfo, "Title", BindingFlags.GetProperty);
 
             if (doctitle != null)
             {
@@ -71,12 +71,12 @@ public class AcrobatRetreiver : DocumentRetreiverBase
         }
         finally
         {
-            if (cAVInfo != null)
-                Marshal.ReleaseComObject(cAVInfo);
+            if (pdDocInfo != null)
+                Marshal.ReleaseComObject(pdDocInfo);
             if (pddoc != null)
                 Marshal.ReleaseComObject(pddoc);
-            if (app != null)
-                Marshal.ReleaseComObject(app);
+            if (avDoc != null)
+                Marshal.ReleaseComObject(avDoc);
             if (acro != null)
                 Marshal.ReleaseComObject(acro);
         }

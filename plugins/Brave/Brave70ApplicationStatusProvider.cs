@@ -16,12 +16,12 @@ namespace Plugins.Brave
     public class Brave70ApplicationStatusProvider : IApplicationStatusProvider
     {
         private readonly ILogger logger;
-        private readonly Brave70RussianClientAutomation rusClient;
+        private readonly Brave70RussianClientAutomation russianClient;
 
         public Brave70ApplicationStatusProvider(ILoggerFactory loggerFactory)
         {
             logger = loggerFactory.CreateLogger<Brave70ApplicationStatusProvider>();
-            rusClient = new Brave70RussianClientAutomation(loggerFactory);
+            russianClient = new Brave70RussianClientAutomation(loggerFactory);
         }
 
         /// <summary>
@@ -75,21 +75,21 @@ namespace Plugins.Brave
         /// </summary>
         private bool IsPrivateModeEn(IntPtr windowHandle, string mainNodeName)
         {
-            var productName = BraveHelpers.ReadWindowTitle(windowHandle);
+            var windowTitle = BraveHelpers.ReadWindowTitle(windowHandle);
 
-            if (productName == null)
+            if (windowTitle == null)
             {
                 return false;
             }
 
             // If the name does not start with the title, only a trailing " Private" marks a
             // private window.
-            if (!mainNodeName.StartsWith(productName, StringComparison.OrdinalIgnoreCase))
+            if (!mainNodeName.StartsWith(windowTitle, StringComparison.OrdinalIgnoreCase))
             {
                 return mainNodeName.EndsWith(" Private", StringComparison.OrdinalIgnoreCase);
             }
 
-            var nameSuffix = mainNodeName.Substring(productName.Length).Trim();
+            var nameSuffix = mainNodeName.Substring(windowTitle.Length).Trim();
 
             // The Russian build is told apart by its window layout rather than by the name, and it
             // keeps the " Private" suffix rule.
@@ -121,7 +121,7 @@ namespace Plugins.Brave
 
         private bool IsRussianClient(IntPtr handle)
         {
-            return rusClient.TestRules(handle);
+            return russianClient.TestRules(handle);
         }
 
         /// <summary>
