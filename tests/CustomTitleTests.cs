@@ -16,6 +16,8 @@ public class CustomTitleTests
 
     private static string LocalRules(string contentDir) => Path.Combine(contentDir, "Plugin_CustomTitle\\Rules.txt");
 
+    private static string OldRules(string dataDir) => Path.Combine(dataDir, PluginConstants.OldRulesFileName);
+
     private static void WriteRules(string contentDir, string rules) =>
         File.WriteAllText(LocalRules(contentDir), rules.Replace("\n", Environment.NewLine));
 
@@ -30,22 +32,22 @@ public class CustomTitleTests
 
         // Old user rules replace the default file.
         var oldRules = "notepad\t(.+) - Notepad";
-        using (var test = new TestHost(configure: s => File.WriteAllText(Path.Combine(s.GetSnapshot().DataDir(), PluginConstants.OldRulesFileName), oldRules)))
+        using (var test = new TestHost(configure: s => File.WriteAllText(OldRules(s.GetSnapshot().DataDir()), oldRules)))
         {
             Assert.Equal(oldRules, File.ReadAllText(LocalRules(test.ContentDir)));
-            Assert.False(File.Exists(Path.Combine(test.DataDir, PluginConstants.OldRulesFileName)));
+            Assert.False(File.Exists(OldRules(test.DataDir)));
         }
 
         // An old file with the default text is dropped; local edits win over an old file.
         using (var test = new TestHost(
             prepareContent: dir => WriteRules(dir, Rules),
-            configure: s => File.WriteAllText(Path.Combine(s.GetSnapshot().DataDir(), PluginConstants.OldRulesFileName), oldRules)))
+            configure: s => File.WriteAllText(OldRules(s.GetSnapshot().DataDir()), oldRules)))
         {
             Assert.Equal(Rules.Replace("\n", Environment.NewLine), File.ReadAllText(LocalRules(test.ContentDir)));
-            Assert.True(File.Exists(Path.Combine(test.DataDir, PluginConstants.OldRulesFileName)));
+            Assert.True(File.Exists(OldRules(test.DataDir)));
         }
-        using (var test = new TestHost(configure: s => File.WriteAllText(Path.Combine(s.GetSnapshot().DataDir(), PluginConstants.OldRulesFileName), Resource.Text)))
-            Assert.False(File.Exists(Path.Combine(test.DataDir, PluginConstants.OldRulesFileName)));
+        using (var test = new TestHost(configure: s => File.WriteAllText(OldRules(s.GetSnapshot().DataDir()), Resource.Text)))
+            Assert.False(File.Exists(OldRules(test.DataDir)));
     }
 
     [Fact]
